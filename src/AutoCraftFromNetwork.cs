@@ -188,6 +188,23 @@ internal static partial class Network
         Invalidate();
         return taken;
     }
+
+    // What the claimed chests hold of an item, counted as Take would find it.
+    public static int Count(string name, int quality, bool matchWorldLevel)
+    {
+        Refresh();
+        // The totals ignore quality, so only a particular quality is tallied afresh.
+        if (quality < 0) return _totals.TryGetValue(name, out int[] total) ? total[matchWorldLevel ? 1 : 0] : 0;
+        int count = 0;
+        foreach (Container container in _ours)
+        {
+            Inventory inventory = container != null ? container.GetInventory() : null;
+            if (inventory == null) continue;
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+                if (Matches(item, name, quality, matchWorldLevel)) count += item.m_stack;
+        }
+        return count;
+    }
 }
 
 // Whether a count or removal on the bag is being asked inside a recipe or piece check, and not

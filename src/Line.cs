@@ -8,8 +8,8 @@ namespace QUAVEVIO
     internal enum LineMark
     {
         None = 0,
-        FillsLine = 1,          // this line may be filled from
-        TakesFromLine = 2       // this line may be taken from
+        Input = 1,              // this line may be filled from
+        Output = 2              // this line may be taken from
     }
 
     internal static class Line
@@ -43,7 +43,7 @@ namespace QUAVEVIO
             {
                 int flags = zdo.GetInt(key);
                 // XOR flips only `which`, and masking drops any higher bits. Flags 3 toggled by
-                // FillsLine give 2.
+                // Input give 2.
                 zdo.Set(key, (flags & 3) ^ (int)which);
             }, then);
         }

@@ -179,7 +179,7 @@ namespace QUAVEVIO
             {
                 // An object can have nothing switched on that is its own. Its
                 // children are then switched on and measured again.
-                foreach (Transform t in go) t.gameObject.SetActive(true);
+                foreach (Transform t in go.transform) t.gameObject.SetActive(true);
                 visible = Drawn(go, holder, out box);
                 if (visible)
                     QUAVEVIOPlugin.Log.LogInfo("look: '" + prefabName
@@ -404,7 +404,7 @@ namespace QUAVEVIO
         /// <summary>The stand's own question: whether an item fits it.</summary>
         private static readonly Func<ItemStand, ItemDrop.ItemData, bool> CanAttach =
             GameCode.Method<Func<ItemStand, ItemDrop.ItemData, bool>>(
-                typeof(ItemStand), "CanAttach", typeof(ItemDrop.ItemData));
+                typeof(ItemStand), "CanAttach", new[] { typeof(ItemDrop.ItemData) });
 
         /// <summary>The named stand, if it says this item fits it.</summary>
         private static ItemStand StandThatHolds(ItemDrop.ItemData data, string standName)

@@ -45,7 +45,7 @@ namespace QUAVEVIO
         }
 
         /// <summary>Icon and count only. The hover panel is where the tooltip goes.</summary>
-        private static void ShowItem(QuavevioSlot slot, ItemDrop.ItemData item, int total)
+        private static void ShowItem(QuavevioSlot slot, ItemDrop.ItemData item, int total = 0)
         {
             Sprite icon = item != null ? item.GetIcon() : null;
             if (slot.Icon != null)

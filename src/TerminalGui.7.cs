@@ -13,8 +13,6 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Niflheim.Cores;
-using Widgets = VeltaVex.Widget;
-using Txt = VeltaVex.Lang;
 
 namespace QUAVEVIO
 {

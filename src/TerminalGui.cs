@@ -3,6 +3,7 @@ using System.Reflection;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
+using Niflheim.Cores;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -242,7 +243,8 @@ namespace QUAVEVIO
         private const float PagerArrowW = 36f;
         private const float PagerLabelW = 110f;
         private const float PagerH = 24f;
-        private static readonly HashSet<string> Layers;
+        private static readonly HashSet<string> Layers = new HashSet<string>
+            { "settings", "picker", "tips", "reading", "confirm", "split", "quavevio_split" };
         private int _dumpIn;
         private string _dumpWhy;
 

@@ -1,0 +1,193 @@
+// Stand-in for the Unity engine: cameras, lights and particle systems as plain data (nothing is drawn here), and small enums.
+using System;
+
+namespace UnityEngine
+{
+    public enum Space { World = 0, Self = 1 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+
+    public sealed class Camera : Behaviour
+    {
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; set; }
+        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public RenderTexture targetTexture { get; set; }
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public int cullingMask { get; set; } = -1;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0);
+        public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
+        public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
+        public float aspect => pixelHeight == 0 ? 1 : (float)pixelWidth / pixelHeight;
+
+        // The first enabled, active camera tagged "MainCamera", as the engine looks it up.
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in FindObjectsOfType<Camera>())
+                    if (c.enabled && c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+        }
+
+        // Copies the other camera's settings, and its placement and layer, as the engine does.
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
+            depth = other.depth; rect = other.rect; targetTexture = other.targetTexture; orthographic = other.orthographic;
+            orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; backgroundColor = other.backgroundColor;
+            transform.position = other.transform.position;
+            transform.rotation = other.transform.rotation;
+            gameObject.layer = other.gameObject.layer;
+        }
+
+        public Vector3 WorldToViewportPoint(Vector3 world)
+        {
+            var p = transform.InverseTransformPoint(world);
+            float x, y;
+            if (orthographic) { x = p.x / (orthographicSize * aspect); y = p.y / orthographicSize; }
+            else
+            {
+                var f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
+                var z = Math.Abs(p.z) < 1e-6f ? 1e-6f : p.z;
+                x = p.x * f / aspect / z; y = p.y * f / z;
+            }
+            return new Vector3((x + 1) / 2, (y + 1) / 2, p.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 world)
+        {
+            var v = WorldToViewportPoint(world);
+            return new Vector3(rect.x * Screen.width + v.x * pixelWidth, rect.y * Screen.height + v.y * pixelHeight, v.z);
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 screen)
+        {
+            float x = (screen.x - rect.x * Screen.width) / pixelWidth * 2 - 1, y = (screen.y - rect.y * Screen.height) / pixelHeight * 2 - 1;
+            Vector3 p;
+            if (orthographic) p = new Vector3(x * orthographicSize * aspect, y * orthographicSize, screen.z);
+            else
+            {
+                var t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
+                p = new Vector3(x * t * aspect * screen.z, y * t * screen.z, screen.z);
+            }
+            return transform.TransformPoint(p);
+        }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer { }
+
+    public sealed class ParticleSystem : Component
+    {
+        // The modules are views onto this shared data, so changing a module's copy changes the system, as in the engine.
+        internal sealed class Data
+        {
+            public MinMaxGradient startColor = new MinMaxGradient(Color.white);
+            public MinMaxCurve startSpeed = 5, startSize = 1, startLifetime = 5, gravityModifier = 0, rateOverTime = 10;
+            public ParticleSystemSimulationSpace simulationSpace;
+            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+            public bool loop = true, playOnAwake = true, emission = true, force, inherit, noise, velocity;
+            public int maxParticles = 1000;
+            public float duration = 5;
+        }
+        internal Data d = new Data();
+        private bool? playing;
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
+        public InheritVelocityModule inheritVelocity => new InheritVelocityModule(this);
+        public NoiseModule noise => new NoiseModule(this);
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public bool isPlaying => playing ?? (d.playOnAwake && gameObject.activeInHierarchy);
+        public bool isStopped => !isPlaying;
+        public void Play(bool withChildren = true) => Each(withChildren, p => p.playing = true);
+        public void Stop(bool withChildren = true) => Each(withChildren, p => p.playing = false);
+        private void Each(bool withChildren, Action<ParticleSystem> a)
+        {
+            if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) a(p);
+            else a(this);
+        }
+
+        public struct MinMaxCurve
+        {
+            public float constant { get; set; }
+            public float constantMin { get; set; }
+            public float constantMax { get; set; }
+            public MinMaxCurve(float constant) { this.constant = constant; constantMin = constantMax = constant; }
+            public MinMaxCurve(float min, float max) { constant = max; constantMin = min; constantMax = max; }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+        public struct MinMaxGradient
+        {
+            public Color color { get; set; }
+            public Color colorMin { get; set; }
+            public Color colorMax { get; set; }
+            public MinMaxGradient(Color color) { this.color = color; colorMin = colorMax = color; }
+            public MinMaxGradient(Color min, Color max) { color = max; colorMin = min; colorMax = max; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+        }
+        public struct MainModule
+        {
+            private readonly ParticleSystem ps;
+            internal MainModule(ParticleSystem ps) { this.ps = ps; }
+            public MinMaxGradient startColor { get => ps.d.startColor; set => ps.d.startColor = value; }
+            public MinMaxCurve startSpeed { get => ps.d.startSpeed; set => ps.d.startSpeed = value; }
+            public MinMaxCurve startSize { get => ps.d.startSize; set => ps.d.startSize = value; }
+            public MinMaxCurve startLifetime { get => ps.d.startLifetime; set => ps.d.startLifetime = value; }
+            public MinMaxCurve gravityModifier { get => ps.d.gravityModifier; set => ps.d.gravityModifier = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => ps.d.simulationSpace; set => ps.d.simulationSpace = value; }
+            public ParticleSystemScalingMode scalingMode { get => ps.d.scalingMode; set => ps.d.scalingMode = value; }
+            public bool loop { get => ps.d.loop; set => ps.d.loop = value; }
+            public bool playOnAwake { get => ps.d.playOnAwake; set => ps.d.playOnAwake = value; }
+            public int maxParticles { get => ps.d.maxParticles; set => ps.d.maxParticles = value; }
+            public float duration { get => ps.d.duration; set => ps.d.duration = value; }
+        }
+        public struct EmissionModule
+        {
+            private readonly ParticleSystem ps;
+            internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.d.emission; set => ps.d.emission = value; }
+            public MinMaxCurve rateOverTime { get => ps.d.rateOverTime; set => ps.d.rateOverTime = value; }
+        }
+        public struct ForceOverLifetimeModule
+        {
+            private readonly ParticleSystem ps;
+            internal ForceOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.d.force; set => ps.d.force = value; }
+        }
+        public struct InheritVelocityModule
+        {
+            private readonly ParticleSystem ps;
+            internal InheritVelocityModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.d.inherit; set => ps.d.inherit = value; }
+        }
+        public struct NoiseModule
+        {
+            private readonly ParticleSystem ps;
+            internal NoiseModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.d.noise; set => ps.d.noise = value; }
+        }
+        public struct VelocityOverLifetimeModule
+        {
+            private readonly ParticleSystem ps;
+            internal VelocityOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.d.velocity; set => ps.d.velocity = value; }
+        }
+    }
+}
