@@ -357,7 +357,8 @@ namespace Example
                     TMP_Text count = (TMP_Text)slot.GetType().GetField("Count").GetValue(slot);
                     string shows = icon != null && icon.enabled && icon.sprite != null ? icon.sprite.name : "-";
                     if (count != null && !string.IsNullOrEmpty(count.text)) shows += " x" + count.text;
-                    _out.WriteLine("[" + SlotName(slot) + "] " + shows);
+                    // Empty slots are left out, so a page of 112 cells reads as what it holds.
+                    if (shows != "-") _out.WriteLine("[" + SlotName(slot) + "] " + shows);
                     continue;
                 }
                 if (go.GetComponentInParent(SlotType) != null) continue;

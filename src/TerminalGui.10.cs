@@ -424,7 +424,7 @@ namespace QUAVEVIO
                 var doneButton = GUIManager.Instance.CreateButton(Txt.T("quavevio_button_done"), body, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(SortY, 30f), AllW, 30f).GetComponent<Button>();
                 GUIManager.Instance.ApplyButtonStyle(doneButton, 15);
                 doneButton.onClick.AddListener(Close);
-                _hide = GUIManager.Instance.CreateButton("", body, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-100f, TitleRowY), HideW, 28f);
+                _hide = GUIManager.Instance.CreateButton("", body, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-(Margin + AllW + ButtonGap + HideW * 0.5f), TitleRowY), HideW, 28f);
                 var hideButton = _hide.GetComponent<Button>();
                 GUIManager.Instance.ApplyButtonStyle(hideButton, 13);
                 _hideText = _hide.GetComponentInChildren<Text>();

@@ -140,8 +140,13 @@ internal class Pad : MonoBehaviour
         var found = new List<GameObject>();
         foreach (QUAVEVIO.QuavevioSlot slot in layer.GetComponentsInChildren<QUAVEVIO.QuavevioSlot>())
             found.Add(slot.gameObject);
+        // A cover as large as its layer only closes it when clicked; it is no control to rest on.
+        Vector2 whole = layer is RectTransform lr ? lr.rect.size : new Vector2(float.MaxValue, float.MaxValue);
         foreach (Selectable s in layer.GetComponentsInChildren<Selectable>())
-            if (s.interactable && !found.Contains(s.gameObject) && !(s is Scrollbar)) found.Add(s.gameObject);
+        {
+            Vector2 size = ((RectTransform)s.transform).rect.size;
+            if (s.interactable && !found.Contains(s.gameObject) && !(s is Scrollbar) && (size.x < whole.x || size.y < whole.y)) found.Add(s.gameObject);
+        }
         return found;
     }
 

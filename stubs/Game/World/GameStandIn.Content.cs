@@ -251,6 +251,8 @@ public static partial class GameStandIn
         shared.m_maxStackSize = stack;
         shared.m_weight = weight;
         shared.m_icons = new[] { Icon(colour) };
+        // The picture is named after its item, so a screen read as text says what it shows.
+        shared.m_icons[0].name = go.name;
         drop.m_itemData.m_stack = 1;
         ObjectDB.instance.m_items.Add(go);
         return drop;
