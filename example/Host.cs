@@ -98,15 +98,8 @@ namespace Example
             switch (w[0])
             {
                 case "place": Place(w[1], F(w[2]), F(w[3]), w.Length > 5 ? w[5] : null); break;
-                case "give":
-                    if (Me.GetInventory().AddItem(w[1], int.Parse(w[2]), w.Length > 3 ? int.Parse(w[3]) : 1, 0, 0L, "") == null)
-                        _out.WriteLine("! the bag has no room for " + w[1]);
-                    break;
-                case "put":
-                    Container box = Placed(int.Parse(w[1])).GetComponentInChildren<Container>();
-                    if (box.GetInventory().AddItem(w[2], int.Parse(w[3]), 1, 0, 0L, "") == null)
-                        _out.WriteLine("! no room for " + w[2]);
-                    break;
+                case "give": Add(Me.GetInventory(), w[1], int.Parse(w[2]), w.Length > 3 ? int.Parse(w[3]) : 1); break;
+                case "put": Add(Placed(int.Parse(w[1])).GetComponentInChildren<Container>().GetInventory(), w[2], int.Parse(w[3]), 1); break;
                 case "walk": Me.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); break;
                 case "hover":
                     Hoverable h = Placed(int.Parse(w[1])).GetComponentInChildren<Hoverable>();
@@ -143,6 +136,18 @@ namespace Example
                 default: _out.WriteLine("! no such command: " + w[0]); return;
             }
             Run(0.6f);
+        }
+
+        // The game adds one stack at a time, so a larger number is added stack by stack.
+        private void Add(Inventory inv, string item, int count, int quality)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+            if (prefab == null) { _out.WriteLine("! no item " + item); return; }
+            int stack = Math.Max(1, prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
+            for (; count > 0; count -= stack)
+            {
+                if (inv.AddItem(item, Math.Min(count, stack), quality, 0, 0L, "") == null) { _out.WriteLine("! no room for " + count + " " + item); return; }
+            }
         }
 
         private static string Before(string[] w, int from, params string[] flags) =>
@@ -241,6 +246,8 @@ namespace Example
             if (hash >= 0) { nth = int.Parse(what.Substring(hash + 2)); what = what.Substring(0, hash); }
             List<Transform> shown = Shown().ToList();
             Transform found = shown.Select(t => SlotOf(t.gameObject)).Where(s => s != null && SlotName(s) == what).Select(s => s.transform).Skip(nth - 1).FirstOrDefault()
+                // A caption that is the whole name wins over one that only holds it ("OK" over "Took 5").
+                ?? shown.Where(t => string.Equals(Caption(t.gameObject), what, StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault()
                 ?? shown.Where(t => { string c = Caption(t.gameObject); return !string.IsNullOrEmpty(c) && c.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0; }).Skip(nth - 1).FirstOrDefault()
                 ?? shown.Where(t => t.name == what).Skip(nth - 1).FirstOrDefault();
             if (found == null) throw new ArgumentException("nothing on screen is called " + what);

@@ -200,7 +200,7 @@ namespace QUAVEVIO
             gui._dormant.Refused();
             // The wrong-core tip is only queued while the terminal is offline.
             if (gui._online) return;
-            gui._tipWanted = WrongCore;
+            gui.WantTips(WrongCore);
         }
 
         /// <summary>Take the item off the slot and follow the mouse with it until the next click.</summary>

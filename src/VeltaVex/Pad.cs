@@ -18,8 +18,7 @@ internal class Pad : MonoBehaviour
     {
         { "%A%", "JoyButtonA" }, { "%B%", "JoyButtonB" }, { "%X%", "JoyButtonX" }, { "%Y%", "JoyButtonY" },
         { "%LB%", "JoyLBumper" }, { "%RB%", "JoyRBumper" }, { "%LT%", "JoyLTrigger" }, { "%RT%", "JoyRTrigger" },
-        { "%BACK%", "JoyBack" }, { "%START%", "JoyStart" }, { "%LS%", "JoyLStick" }, { "%RS%", "JoyRStick" },
-        { "%DPAD%", "JoyDPadUp" }
+        { "%BACK%", "JoyBack" }, { "%START%", "JoyStart" }, { "%LS%", "JoyLStick" }, { "%RS%", "JoyRStick" }
     };
 
     // A held stick repeats its step after this long, so one push is one step.
@@ -69,7 +68,11 @@ internal class Pad : MonoBehaviour
         if (string.IsNullOrEmpty(text) || text.IndexOf('%') < 0) return text;
         foreach (KeyValuePair<string, string> b in Buttons)
             text = text.Replace(b.Key, "[" + ZInput.GetBoundKeyString(b.Value) + "]");
-        return text;
+        // The d-pad as a whole is named by what its four buttons' names share.
+        string up = ZInput.GetBoundKeyString("JoyDPadUp"), down = ZInput.GetBoundKeyString("JoyDPadDown");
+        int same = 0;
+        while (same < Mathf.Min(up.Length, down.Length) && up[same] == down[same]) same++;
+        return text.Replace("%DPAD%", "[" + up.Substring(0, same).Trim() + "]");
     }
 
     private void OnDisable()

@@ -24,15 +24,16 @@ namespace QUAVEVIO.Tests
             Host = Host.Start(false, Out);
         }
 
-        // A fresh patch 200 m from the last; the player is walked there and anything left open
-        // is closed.
+        // A fresh patch 200 m from the last; walking there closes a terminal window left open,
+        // and the game's own screens are put away.
         public static float Area()
         {
-            Host.Do("key Tab");
+            ZInput.SetGamepad(false);
             Host.Me.GetInventory().RemoveAll();
             float x = ++_areas * 200f;
             Host.Do("walk " + x + " 0");
-            ZInput.SetGamepad(false);
+            if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+            if (Menu.IsVisible()) Menu.instance.Hide();
             return x;
         }
 

@@ -209,7 +209,8 @@ public class Inventory
         int moved;
         if (there == null)
         {
-            if (amount == item.m_stack)
+            // Within one inventory a whole stack just changes cell; from another, a copy lands here and the source empties.
+            if (amount == item.m_stack && fromInventory == this)
             {
                 fromInventory.m_inventory.Remove(item);
                 item.m_gridPos = new Vector2i(x, y);
