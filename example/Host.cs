@@ -46,6 +46,9 @@ namespace Example
             }
             new GameObject("QUAVEVIO").AddComponent<QUAVEVIOPlugin>();
             PrefabManager.RaiseVanillaPrefabsAvailable();
+            // What the loader's Harmony holds, so a start shows every hook that took.
+            foreach (MethodBase hooked in HarmonyLib.Harmony.GetAllPatchedMethods())
+                output.WriteLine("hooked: " + hooked.DeclaringType.Name + "." + hooked.Name);
             var host = new Host(output);
             host.Run(0.5f);
             return host;

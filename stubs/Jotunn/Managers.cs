@@ -178,6 +178,7 @@ namespace Jotunn.Managers
             if (!ZNetScene.instance.m_prefabs.Contains(prefab)) ZNetScene.instance.m_prefabs.Add(prefab);
             ZNetScene.instance.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
             PrefabManager.Instance.Prefabs[prefab.name] = prefab;
+            Logger.LogInfo("Added piece " + prefab.name + " to " + table.name);
             return true;
         }
 

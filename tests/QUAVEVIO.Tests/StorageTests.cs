@@ -93,6 +93,9 @@ namespace QUAVEVIO.Tests
             Assert.Contains("Text: 3 chests", s);
             Assert.Contains("5 of 48 slots used (10%), 43 free", s);
             Assert.Contains("2 containers  (1 left out)   4 kinds of thing   107 items", s);
+            // Resting on a stack shows the game's tooltip box for it.
+            World.Do("point storage 0");
+            Assert.Contains("Topic: Stone", Screen());
 
             Do("type InputField stone", "key Return");
             Assert.Equal(new[] { "Stone x50" }, Grid());

@@ -40,6 +40,9 @@ public static partial class GameStandIn
             "msg_cantopen", "Can't open", "msg_inuse", "In use", "msg_isfull", "Is full", "msg_nomore", "No more", "msg_itemworldlevel", "From a lower world",
             "piece_guardstone_active", "Active", "piece_guardstone_inactive", "Inactive", "piece_guardstone_activate", "Activate",
             "piece_guardstone_deactivate", "Deactivate", "piece_guardstone_add", "Add me", "piece_guardstone_remove", "Remove me", "tool_cart", "Cart",
+            "item_crafter", "Crafter", "item_quality", "Quality", "item_durability", "Durability", "item_food_health", "Health",
+            "item_food_duration", "Duration", "item_weight", "Weight", "item_stack", "Stack", "piece_container_open", "Open",
+            "piece_container_empty", "Empty", "piece_noaccess", "You have no access", "inventory_pickup", "Pick up", "piece_use", "Use",
         };
         for (int i = 0; i < words.Length; i += 2) Word(words[i], words[i + 1]);
 
