@@ -37,12 +37,15 @@ internal class Pad : MonoBehaviour
     private float _nextStep;
     private Text _hint;
 
-    public GameObject Focus => _focused != null && _focused.activeInHierarchy ? _focused : null;
+    public GameObject Focus => Shown;
+
+    // The focused control, while it is still on screen.
+    private static GameObject Shown => _focused != null && _focused.activeInHierarchy ? _focused : null;
 
     public static bool Active => ZInput.IsGamepadActive();
-    public static bool Split => Active && ZInput.GetButton("JoyLTrigger");
-    public static bool Move => Active && ZInput.GetButton("JoyRTrigger");
-    public static bool AltHeld => Active && ZInput.GetButton("JoyButtonY");
+    public static bool Split => IsHeld("JoyLTrigger");
+    public static bool Move => IsHeld("JoyRTrigger");
+    public static bool AltHeld => IsHeld("JoyButtonY");
     public static Vector2 RightStick => Active ? new Vector2(ZInput.GetJoyRightStickX(), ZInput.GetJoyRightStickY()) : Vector2.zero;
 
     /// <summary>
@@ -53,7 +56,8 @@ internal class Pad : MonoBehaviour
     {
         get
         {
-            if (Active && _focused != null && _focused.activeInHierarchy && _focused.transform is RectTransform rt)
+            GameObject at = Active ? Shown : null;
+            if (at != null && at.transform is RectTransform rt)
             {
                 return rt.TransformPoint(rt.rect.center);
             }
