@@ -97,7 +97,6 @@ namespace Example
 
         private void Command(string[] w)
         {
-            string rest = string.Join(" ", w.Skip(1));
             switch (w[0])
             {
                 case "place": Place(w[1], F(w[2]), F(w[3]), w.Length > 5 ? w[5] : null); break;
@@ -122,16 +121,16 @@ namespace Example
                 case "click": Click(Target(Before(w, 1, "right", "ctrl", "shift")), w.Contains("right"), w.Contains("ctrl"), w.Contains("shift")); break;
                 case "drag":
                     int to = Array.IndexOf(w, "to");
-                    Drag(Target(string.Join(" ", w.Skip(1).Take(to - 1))), Target(string.Join(" ", w.Skip(to + 1))));
+                    Drag(Target(Span(w, 1, to)), Target(Span(w, to + 1, w.Length)));
                     break;
-                case "point": Point(Target(rest)); Run(0.7f); break;
+                case "point": Point(Target(Span(w, 1, w.Length))); Run(0.7f); break;
                 case "scroll":
-                    Point(Target(string.Join(" ", w.Skip(1).Take(w.Length - 2))));
+                    Point(Target(Span(w, 1, w.Length - 1)));
                     Input.SetScroll(F(w[w.Length - 1]));
                     break;
-                case "type": Type(Target(w[1]), string.Join(" ", w.Skip(2))); break;
-                case "slide": Target(string.Join(" ", w.Skip(1).Take(w.Length - 2))).GetComponentInChildren<Slider>().value = F(w[w.Length - 1]); break;
-                case "choose": Choose(Target(string.Join(" ", w.Skip(1).Take(w.Length - 2))), w[w.Length - 1]); break;
+                case "type": Type(Target(w[1]), Span(w, 2, w.Length)); break;
+                case "slide": Target(Span(w, 1, w.Length - 1)).GetComponentInChildren<Slider>().value = F(w[w.Length - 1]); break;
+                case "choose": Choose(Target(Span(w, 1, w.Length - 1)), w[w.Length - 1]); break;
                 case "key": Key((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
                 case "pad": PadCommand(w); break;
                 case "wait": Run(F(w[1])); return;
@@ -152,6 +151,9 @@ namespace Example
                 if (inv.AddItem(item, Math.Min(count, stack), quality, 0, 0L, "") == null) { _out.WriteLine("! no room for " + count + " " + item); return; }
             }
         }
+
+        // The words from one index up to, not including, another, as one name.
+        private static string Span(string[] w, int from, int to) => string.Join(" ", w.Skip(from).Take(to - from));
 
         private static string Before(string[] w, int from, params string[] flags) =>
             string.Join(" ", w.Skip(from).Where(x => !flags.Contains(x)));
@@ -240,7 +242,10 @@ namespace Example
             }
         }
 
-        private static Component SlotOf(GameObject go) => go.GetComponents<Component>().FirstOrDefault(c => c != null && c.GetType().Name == "QuavevioSlot");
+        // The slot type is internal to the plug-in, so it is found by name once.
+        private static readonly System.Type SlotType = typeof(QUAVEVIOPlugin).Assembly.GetType("QUAVEVIO.QuavevioSlot");
+
+        private static Component SlotOf(GameObject go) => go.GetComponent(SlotType);
 
         public GameObject Target(string what)
         {
@@ -382,7 +387,5 @@ namespace Example
                 if (tick != null && go.name == "tick") _out.WriteLine(go.transform.parent.name + ": [" + (tick.enabled ? "x" : " ") + "]");
             }
         }
-
-        private static readonly System.Type SlotType = typeof(QUAVEVIOPlugin).Assembly.GetType("QUAVEVIO.QuavevioSlot");
     }
 }
