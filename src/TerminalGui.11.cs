@@ -220,17 +220,25 @@ namespace QUAVEVIO
                     _inReach = list.Count;
                     return list;
                 }
-                List<Container> chests = Chests(t);
-                _inReach = chests.Count;
-                string needle = _searchField.text.Trim().ToLowerInvariant();
-                bool hide = QUAVEVIOPlugin.HideUnticked.Value;
-                foreach (Container c in chests)
-                    if ((needle.Length == 0 || Matches(c, needle)) && (!hide || Ticked(c)))
-                        list.Add(c);
+                list = Filtered(Chests(t));
                 // ORDERBY IS STABLE, SO CHESTS THE DROP DID NOT KNOW KEEP
                 // THEIR PLACES AT THE END.
                 if (_order != null && Time.unscaledTime < _orderUntil)
                     list = list.OrderBy(c => { int i = _order.IndexOf(c); return i < 0 ? int.MaxValue : i; }).ToList();
+                return list;
+            }
+
+            // THE CHESTS THE SEARCH AND HIDE-UNTICKED LET THROUGH, IN THE
+            // ORDER GIVEN; ALL OF THEM COUNT AS IN REACH.
+            private List<Component> Filtered(List<Container> chests)
+            {
+                _inReach = chests.Count;
+                string needle = _searchField.text.Trim().ToLowerInvariant();
+                bool hide = QUAVEVIOPlugin.HideUnticked.Value;
+                List<Component> list = new List<Component>();
+                foreach (Container c in chests)
+                    if ((needle.Length == 0 || Matches(c, needle)) && (!hide || Ticked(c)))
+                        list.Add(c);
                 return list;
             }
 
@@ -444,12 +452,13 @@ namespace QUAVEVIO
                 _order = null;
                 _ghost.gameObject.SetActive(false);
                 StorageTerminal t = _w._terminal;
-                if (t == null || List().SequenceEqual(order))
+                // ONE LOOK AT THE CHESTS SERVES BOTH THE CHECK AND THE WRITE.
+                List<Container> all = t != null ? Chests(t) : null;
+                if (all == null || Filtered(all).SequenceEqual(order))
                 {
                     Paint();
                     return;
                 }
-                List<Container> all = Chests(t);
                 order.RemoveAll(c => !all.Contains(c as Container));
                 List<int> places = new List<int>();
                 for (int i = 0; i < all.Count; i++)
