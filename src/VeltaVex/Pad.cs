@@ -70,8 +70,10 @@ internal class Pad : MonoBehaviour
     public static string Named(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('%') < 0) return text;
+        // The hint line is named afresh every frame, so only the buttons it names are looked up.
         foreach (KeyValuePair<string, string> b in Buttons)
-            text = text.Replace(b.Key, "[" + ZInput.GetBoundKeyString(b.Value) + "]");
+            if (text.Contains(b.Key)) text = text.Replace(b.Key, "[" + ZInput.GetBoundKeyString(b.Value) + "]");
+        if (!text.Contains("%DPAD%")) return text;
         // The d-pad as a whole is named by what its four buttons' names share.
         string up = ZInput.GetBoundKeyString("JoyDPadUp"), down = ZInput.GetBoundKeyString("JoyDPadDown");
         int same = 0;
