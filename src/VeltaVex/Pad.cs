@@ -99,8 +99,16 @@ internal class Pad : MonoBehaviour
             GameObject start = Default != null ? Default(layer) : null;
             SetFocus(start != null ? start : First(layer));
         }
-        if (ZInput.GetButtonDown("JoyButtonB")) { Back?.Invoke(); return; }
-        if (ZInput.GetButtonDown("JoyStart")) { Close?.Invoke(); return; }
+        if (ZInput.GetButtonDown("JoyButtonB"))
+        {
+            Back?.Invoke();
+            return;
+        }
+        if (ZInput.GetButtonDown("JoyStart"))
+        {
+            Close?.Invoke();
+            return;
+        }
         if (ZInput.GetButtonDown("JoyLBumper") && Page != null) Page(Focus, -1);
         if (ZInput.GetButtonDown("JoyRBumper") && Page != null) Page(Focus, 1);
         if (ZInput.GetButtonDown("JoyButtonA")) Press(PointerEventData.InputButton.Left);
@@ -116,7 +124,11 @@ internal class Pad : MonoBehaviour
         if (ZInput.GetButtonDown("JoyDPadLeft")) return Vector2.left;
         if (ZInput.GetButtonDown("JoyDPadRight")) return Vector2.right;
         Vector2 stick = new Vector2(ZInput.GetJoyLeftStickX(), ZInput.GetJoyLeftStickY());
-        if (stick.magnitude < 0.5f) { _nextStep = 0f; return Vector2.zero; }
+        if (stick.magnitude < 0.5f)
+        {
+            _nextStep = 0f;
+            return Vector2.zero;
+        }
         if (Time.unscaledTime < _nextStep) return Vector2.zero;
         _nextStep = Time.unscaledTime + Repeat;
         return Mathf.Abs(stick.x) > Mathf.Abs(stick.y) ? new Vector2(Mathf.Sign(stick.x), 0f) : new Vector2(0f, Mathf.Sign(stick.y));
@@ -146,7 +158,7 @@ internal class Pad : MonoBehaviour
     // The controls that focus can rest on: slots and interactable selectables that show.
     private static List<GameObject> Targets(Transform layer)
     {
-        var found = new List<GameObject>();
+        List<GameObject> found = new List<GameObject>();
         foreach (QUAVEVIO.QuavevioSlot slot in layer.GetComponentsInChildren<QUAVEVIO.QuavevioSlot>())
             found.Add(slot.gameObject);
         // A cover as large as its layer only closes it when clicked; it is no control to rest on.
@@ -167,7 +179,11 @@ internal class Pad : MonoBehaviour
         {
             Vector2 c = Centre(go);
             // Top-left first, as a reader would start.
-            if (best == null || c.y > at.y + 1f || (Mathf.Abs(c.y - at.y) <= 1f && c.x < at.x)) { best = go; at = c; }
+            if (best == null || c.y > at.y + 1f || (Mathf.Abs(c.y - at.y) <= 1f && c.x < at.x))
+            {
+                best = go;
+                at = c;
+            }
         }
         return best;
     }
@@ -189,7 +205,11 @@ internal class Pad : MonoBehaviour
             float across = Mathf.Abs(Vector2.Dot(d, new Vector2(-dir.y, dir.x)));
             if (across > along * 2f) continue;
             float score = along + across * 2f;
-            if (score < bestScore) { bestScore = score; best = go; }
+            if (score < bestScore)
+            {
+                bestScore = score;
+                best = go;
+            }
         }
         return best;
     }
@@ -199,7 +219,7 @@ internal class Pad : MonoBehaviour
     private void SetFocus(GameObject go)
     {
         if (go == _focused) return;
-        var e = new PointerEventData(EventSystem.current);
+        PointerEventData e = new PointerEventData(EventSystem.current);
         if (_focused != null)
             foreach (IPointerExitHandler h in _focused.GetComponents<IPointerExitHandler>()) h.OnPointerExit(e);
         _focused = go;
@@ -215,8 +235,12 @@ internal class Pad : MonoBehaviour
         GameObject at = Focus;
         if (at == null) return;
         InputField field = at.GetComponent<InputField>();
-        if (field != null) { field.ActivateInputField(); return; }
-        var e = new PointerEventData(EventSystem.current) { button = button, position = Centre(at) };
+        if (field != null)
+        {
+            field.ActivateInputField();
+            return;
+        }
+        PointerEventData e = new PointerEventData(EventSystem.current) { button = button, position = Centre(at) };
         IPointerClickHandler[] clicks = at.GetComponents<IPointerClickHandler>();
         foreach (IPointerClickHandler h in clicks) h.OnPointerClick(e);
         if (clicks.Length > 0 || button != PointerEventData.InputButton.Left) return;
@@ -231,7 +255,7 @@ internal class Pad : MonoBehaviour
         if (HintArea == null) return;
         if (_hint == null)
         {
-            var go = new GameObject("pad_hint", typeof(RectTransform));
+            GameObject go = new GameObject("pad_hint", typeof(RectTransform));
             go.transform.SetParent(HintArea, false);
             RectTransform rt = (RectTransform)go.transform;
             rt.anchorMin = Vector2.zero;
