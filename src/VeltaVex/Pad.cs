@@ -257,10 +257,7 @@ internal class Pad : MonoBehaviour
         {
             GameObject go = new GameObject("pad_hint", typeof(RectTransform));
             go.transform.SetParent(HintArea, false);
-            RectTransform rt = (RectTransform)go.transform;
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = rt.offsetMax = Vector2.zero;
+            QUAVEVIO.Widgets.Stretch((RectTransform)go.transform);
             _hint = go.AddComponent<Text>();
             _hint.font = GUIManager.Instance.AveriaSerifBold;
             _hint.fontSize = 16;
