@@ -113,12 +113,7 @@ namespace QUAVEVIO
         public static void Inset(RectTransform area)
         {
             Image well = Fill("well", area, new Color(0f, 0f, 0f, 0.35f), false);
-            if (Skin.Panel != null)
-            {
-                well.sprite = Skin.Panel;
-                well.type = Image.Type.Sliced;
-                well.color = Color.white;
-            }
+            Skinned(well, Skin.Panel);
             well.transform.SetAsFirstSibling();
             Stretch(well.rectTransform, -2f);
         }
@@ -137,12 +132,7 @@ namespace QUAVEVIO
         public static Image Dialog(string name, Transform parent, Vector2 size, out Transform body)
         {
             Image box = Fill(name, parent, new Color(0.13f, 0.11f, 0.08f, 0.97f), true);
-            if (Skin.Backing != null)
-            {
-                box.sprite = Skin.Backing;
-                box.type = Image.Type.Sliced;
-                box.color = Color.white;
-            }
+            Skinned(box, Skin.Backing);
             Edge(box, 2f);
             Place(box.rectTransform, Middle, Middle, Vector2.zero, size);
             body = box.transform;
@@ -160,6 +150,16 @@ namespace QUAVEVIO
             group.interactable = false;
             Place(box.rectTransform, pivot, pivot, Vector2.zero);
             return box.rectTransform;
+        }
+
+        // A skin image that loaded takes the place of the plain colour; one that did not leaves
+        // the colour showing.
+        static void Skinned(Image image, Sprite skin)
+        {
+            if (skin == null) return;
+            image.sprite = skin;
+            image.type = Image.Type.Sliced;
+            image.color = Color.white;
         }
 
         static void Edge(Image box, float width)
