@@ -26,7 +26,6 @@ namespace UnityEngine
         [NotCopied] internal bool m_awoken, m_started, m_live;
         [NotCopied] internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
         [NotCopied] internal readonly List<Engine.Invocation> m_invokes = new List<Engine.Invocation>();
-        public bool useGUILayout { get; set; } = true;
 
         // Brings the messages up to date with the object's state: Awake on first activation, then OnEnable/OnDisable.
         internal void Refresh()
@@ -101,7 +100,6 @@ namespace UnityEngine
         }
 
         public void Invoke(string methodName, float time) => m_invokes.Add(new Engine.Invocation { method = methodName, due = Time.time + time, repeat = -1 });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add(new Engine.Invocation { method = methodName, due = Time.time + time, repeat = repeatRate });
         public void CancelInvoke() => m_invokes.Clear();
         public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
         public bool IsInvoking() => m_invokes.Count > 0;
@@ -163,7 +161,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {

@@ -132,12 +132,9 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float deltaTime => inFixed ? fixedDeltaTime : delta;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float smoothDeltaTime => delta;
         public static float time => (float)now;
-        public static float timeSinceLevelLoad => (float)now;
         public static float unscaledTime => (float)unscaled;
         public static float realtimeSinceStartup => (float)unscaled;
-        public static double timeAsDouble => now;
         public static int frameCount { get; private set; }
         internal static void Advance(float seconds)
         {
@@ -153,7 +150,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
     }
 
     public static class Debug

@@ -13,7 +13,6 @@ namespace UnityEngine
         [NotCopied] private bool m_active = true;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, typeof(Transform), true) { }
@@ -56,8 +55,6 @@ namespace UnityEngine
                 if (!go.m_destroyed && go.activeInHierarchy && go.name == name) return go;
             return null;
         }
-        public static GameObject FindWithTag(string t) => FindGameObjectsWithTag(t).FirstOrDefault();
-        public static GameObject[] FindGameObjectsWithTag(string t) => Engine.objects.Where(g => !g.m_destroyed && g.activeInHierarchy && g.tag == t).ToArray();
         internal void Attach(Component c)
         {
             c.m_gameObject = this;

@@ -43,11 +43,7 @@ namespace UnityEngine
         public Vector3[] normals { get => Read(nrm, "normals"); set { nrm = (Vector3[])(value ?? new Vector3[0]).Clone(); Changed(); } }
         public Vector4[] tangents { get => Read(tan, "tangents"); set { tan = (Vector4[])(value ?? new Vector4[0]).Clone(); Changed(); } }
         public Color[] colors { get => Read(col, "colors"); set { col = (Color[])(value ?? new Color[0]).Clone(); Changed(); } }
-        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value?.Select(c => (Color)c).ToArray(); }
         public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
-        public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
         private Vector2[] GetUV(int c) => Read(uvs[c] ?? new Vector2[0], "uv");
         private void SetUV(int c, Vector2[] v) { uvs[c] = v == null || v.Length == 0 ? null : (Vector2[])v.Clone(); Changed(); }
 
@@ -152,23 +148,6 @@ namespace UnityEngine
             for (int s = 0; s < subs.Count; s++) SetSubMesh(s, subs[s]);
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[pos.Length];
-            for (int s = 0; s < subs.Count; s++)
-            {
-                if (subs[s].topology != MeshTopology.Triangles) continue;
-                var t = GetIndices(s);
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    var f = Vector3.Cross(pos[t[i + 1]] - pos[t[i]], pos[t[i + 2]] - pos[t[i]]);
-                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-                }
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            normals = n;
-        }
-
         public void RecalculateTangents()
         {
             int count = pos.Length;
@@ -205,8 +184,6 @@ namespace UnityEngine
 
         // Raw buffers: every channel lives in the arrays above; a layout decides how they are packed into bytes.
         public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])Layout().Clone();
-        public bool HasVertexAttribute(VertexAttribute a) => Layout().Any(d => d.attribute == a);
-        public int vertexBufferCount => Layout().Length == 0 ? 0 : Layout().Max(d => d.stream) + 1;
         private VertexAttributeDescriptor[] Layout()
         {
             if (layout != null) return layout;
@@ -377,12 +354,6 @@ namespace UnityEngine
             try { Marshal.Copy(data, 0, h.AddrOfPinnedObject(), Math.Min(data.Length, Marshal.SizeOf(array.GetType().GetElementType()) * array.Length)); }
             finally { h.Free(); }
         }
-        public void SetData(Array array)
-        {
-            var h = GCHandle.Alloc(array, GCHandleType.Pinned);
-            try { Marshal.Copy(h.AddrOfPinnedObject(), data, 0, Math.Min(data.Length, Marshal.SizeOf(array.GetType().GetElementType()) * array.Length)); }
-            finally { h.Free(); }
-        }
         public void Release() => data = null;
         public void Dispose() => Release();
     }
@@ -414,7 +385,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public int sortingOrder { get; set; }
-        public bool isVisible => m_enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
@@ -445,7 +415,6 @@ namespace UnityEngine
             m_block = new MaterialPropertyBlock();
             m_block.CopyFrom(properties);
         }
-        public bool HasPropertyBlock() => m_block != null && !m_block.isEmpty;
     }
 
     public sealed class MeshRenderer : Renderer
@@ -457,25 +426,18 @@ namespace UnityEngine
     {
         private Bounds? m_local;
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
         public override Bounds localBounds { get => m_local ?? (sharedMesh != null ? sharedMesh.bounds : new Bounds()); set => m_local = value; }
     }
 
     public sealed class LineRenderer : Renderer
     {
         private Vector3[] m_points = new Vector3[0];
-        public int positionCount { get => m_points.Length; set => Array.Resize(ref m_points, value); }
         public void SetPosition(int index, Vector3 p) => m_points[index] = p;
         public Vector3 GetPosition(int index) => m_points[index];
-        public void SetPositions(Vector3[] p) { for (int i = 0; i < p.Length && i < m_points.Length; i++) m_points[i] = p[i]; }
-        public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1;
         public float endWidth { get; set; } = 1;
-        public float widthMultiplier { get; set; } = 1;
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
     }
 
     public sealed class TrailRenderer : Renderer
@@ -483,7 +445,6 @@ namespace UnityEngine
         public float time { get; set; } = 5;
         public float startWidth { get; set; } = 1;
         public float endWidth { get; set; } = 1;
-        public bool emitting { get; set; } = true;
     }
 
     public struct LOD
@@ -503,8 +464,6 @@ namespace UnityEngine
     {
         private LOD[] m_lods = new LOD[0];
         public bool enabled { get; set; } = true;
-        public int lodCount => m_lods.Length;
         public LOD[] GetLODs() => m_lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth }).ToArray();
-        public void SetLODs(LOD[] lods) => m_lods = lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth }).ToArray();
     }
 }

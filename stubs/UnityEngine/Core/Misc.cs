@@ -21,9 +21,6 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public int cullingMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0);
-        public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
-        public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
-        public float aspect => pixelHeight == 0 ? 1 : (float)pixelWidth / pixelHeight;
 
         // The first enabled, active camera tagged "MainCamera", as the engine looks it up.
         public static Camera main
@@ -47,36 +44,6 @@ namespace UnityEngine
             gameObject.layer = other.gameObject.layer;
         }
 
-        public Vector3 WorldToViewportPoint(Vector3 world)
-        {
-            var p = transform.InverseTransformPoint(world);
-            float x, y;
-            if (orthographic) { x = p.x / (orthographicSize * aspect); y = p.y / orthographicSize; }
-            else
-            {
-                var f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
-                var z = Math.Abs(p.z) < 1e-6f ? 1e-6f : p.z;
-                x = p.x * f / aspect / z; y = p.y * f / z;
-            }
-            return new Vector3((x + 1) / 2, (y + 1) / 2, p.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 world)
-        {
-            var v = WorldToViewportPoint(world);
-            return new Vector3(rect.x * Screen.width + v.x * pixelWidth, rect.y * Screen.height + v.y * pixelHeight, v.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 screen)
-        {
-            float x = (screen.x - rect.x * Screen.width) / pixelWidth * 2 - 1, y = (screen.y - rect.y * Screen.height) / pixelHeight * 2 - 1;
-            Vector3 p;
-            if (orthographic) p = new Vector3(x * orthographicSize * aspect, y * orthographicSize, screen.z);
-            else
-            {
-                var t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
-                p = new Vector3(x * t * aspect * screen.z, y * t * screen.z, screen.z);
-            }
-            return transform.TransformPoint(p);
-        }
     }
 
     public sealed class Light : Behaviour
@@ -85,9 +52,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
     }
 
     public sealed class ParticleSystemRenderer : Renderer { }
@@ -114,10 +79,7 @@ namespace UnityEngine
         public InheritVelocityModule inheritVelocity => new InheritVelocityModule(this);
         public NoiseModule noise => new NoiseModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-        public bool isPlaying => playing ?? (d.playOnAwake && gameObject.activeInHierarchy);
-        public bool isStopped => !isPlaying;
         public void Play(bool withChildren = true) => Each(withChildren, p => p.playing = true);
-        public void Stop(bool withChildren = true) => Each(withChildren, p => p.playing = false);
         private void Each(bool withChildren, Action<ParticleSystem> a)
         {
             if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) a(p);

@@ -25,7 +25,6 @@ namespace UnityEngine
         public virtual int height { get => h; set => throw new UnityException("Setting height is not supported."); }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
         public virtual bool isReadable => false;
 
         internal Color Texel(int x, int y)
@@ -84,7 +83,6 @@ namespace UnityEngine
 
         private static Texture2D white, black;
         public static Texture2D whiteTexture => white ??= Filled("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black ??= Filled("UnityBlack", Color.black);
         private static Texture2D Filled(string n, Color c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = n };
@@ -107,7 +105,6 @@ namespace UnityEngine
         }
         public Color32[] GetPixels32() { CheckReadable(); return px.Select(c => (Color32)c).ToArray(); }
         public Color32[] GetPixels32(int miplevel) => GetPixels32();
-        public void SetPixel(int x, int y, Color c) { CheckReadable(); if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = Store(c); }
         public void SetPixels(Color[] colors) => SetPixels(0, 0, w, h, colors);
         public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -159,7 +156,6 @@ namespace UnityEngine
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) { temp.Release(); DestroyImmediate(temp); } }
         public bool Create() => created = true;
-        public bool IsCreated() => created;
         public void Release() { created = false; Array.Clear(px); }
     }
 
@@ -179,7 +175,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
@@ -210,7 +205,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
         internal readonly List<(string name, ShaderPropertyType type, object value)> props = new List<(string, ShaderPropertyType, object)>();
         public int renderQueue { get; private set; }
-        public bool isSupported => true;
 
         static Shader()
         {
@@ -259,7 +253,6 @@ namespace UnityEngine
         internal static string IdToName(int id) { lock (ids) return id > 0 && id <= idNames.Count ? idNames[id - 1] : null; }
         public int GetPropertyCount() => props.Count;
         public string GetPropertyName(int propertyIndex) => props[propertyIndex].name;
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(props[propertyIndex].name);
         public ShaderPropertyType GetPropertyType(int propertyIndex) => props[propertyIndex].type;
         public int FindPropertyIndex(string propertyName) => props.FindIndex(p => p.name == propertyName);
         internal object Default(string n) { var i = FindPropertyIndex(n); return i < 0 ? null : props[i].value; }
@@ -269,7 +262,6 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         internal void CopyFrom(MaterialPropertyBlock o) { foreach (var kv in o.values) values[kv.Key] = kv.Value; }
         internal static string N(int id) => Shader.IdToName(id) ?? "#" + id;
@@ -325,20 +317,15 @@ namespace UnityEngine
         public Shader shader { get => m_shader; set => m_shader = value; }
         public int renderQueue { get => queue >= 0 ? queue : m_shader != null ? m_shader.renderQueue : 2000; set => queue = value; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool enableInstancing { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
         public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); foreach (var k in value ?? new string[0]) keywords.Add(k); } }
 
         public bool HasProperty(string name) => m_shader != null && m_shader.FindPropertyIndex(name) >= 0;
         public bool HasProperty(int nameID) => HasProperty(MaterialPropertyBlock.N(nameID));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void CopyPropertiesFromMaterial(Material mat)
         {
             block.Clear();
@@ -368,7 +355,5 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => block.GetTexture(nameID);
         public void SetTextureScale(string name, Vector2 value) { var st = block.GetVector(name + "_ST"); block.SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
         public void SetTextureOffset(string name, Vector2 value) { var st = block.GetVector(name + "_ST"); block.SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
-        public Vector2 GetTextureScale(string name) { var st = block.GetVector(name + "_ST"); return new Vector2(st.x, st.y); }
-        public Vector2 GetTextureOffset(string name) { var st = block.GetVector(name + "_ST"); return new Vector2(st.z, st.w); }
     }
 }

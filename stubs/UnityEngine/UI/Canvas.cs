@@ -14,8 +14,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public float scaleFactor { get; set; } = 1f;
 
         // A canvas with no canvas above it is a root; nested ones draw inside their root.
         public bool isRootCanvas

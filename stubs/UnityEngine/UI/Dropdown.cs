@@ -44,13 +44,6 @@ namespace UnityEngine.UI
             RefreshShownValue();
         }
 
-        public void ClearOptions()
-        {
-            options.Clear();
-            _value = 0;
-            RefreshShownValue();
-        }
-
         public void RefreshShownValue()
         {
             if (captionText != null) captionText.text = _value >= 0 && _value < options.Count ? options[_value].text ?? "" : "";

@@ -63,9 +63,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnEnable() { if (current == null) current = this; }
         protected virtual void OnDisable() { if (current == this) current = null; }
 
-        // True while the pointer is over any raycast target of the UI.
-        public bool IsPointerOverGameObject() { return Raycast(Input.mousePosition).Count > 0; }
-
         public void SetSelectedGameObject(GameObject selected)
         {
             // A handler that changes the selection again while being told of a change is ignored, as in the engine.

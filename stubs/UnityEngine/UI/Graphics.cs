@@ -34,14 +34,9 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        private float _fillAmount = 1f;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get { return _fillAmount; } set { _fillAmount = Mathf.Clamp01(value); } }
         public bool preserveAspect { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -64,7 +59,6 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
         public TextGenerator cachedTextGeneratorForLayout { get { return _layout; } }
 
         public virtual float preferredWidth

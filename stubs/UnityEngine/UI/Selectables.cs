@@ -227,7 +227,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get { return _handle; } set { _handle = value; Show(); } }
         public Direction direction { get { return _direction; } set { _direction = value; Show(); } }
         public float size { get { return _size; } set { _size = Mathf.Clamp01(value); Show(); } }
-        public int numberOfSteps { get { return _steps; } set { _steps = value; Set(_value, true); Show(); } }
         public float value
         {
             get { return _steps > 1 ? Mathf.Round(_value * (_steps - 1)) / (_steps - 1) : _value; }
