@@ -68,7 +68,6 @@ public class Character : MonoBehaviour
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public virtual float GetMaxHealth() => m_health;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : 0f;
-    public bool IsDead() => GetHealth() <= 0f;
 
     public void SetHealth(float health)
     {
@@ -83,7 +82,6 @@ public class Character : MonoBehaviour
     }
 
     public void Stagger(Vector3 forceDirection) => m_staggerUntil = Time.time + 1f;
-    public bool IsStaggering() => Time.time < m_staggerUntil;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false) { }
 }

@@ -39,7 +39,6 @@ public class Inventory
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
-    public float GetTotalWeight() => m_totalWeight;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     // Weight and listeners follow every change; the game's own methods call this, and so may anyone who edited items in place.

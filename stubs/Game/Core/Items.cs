@@ -28,14 +28,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_scaleByQuality;
             public float m_food;
-            public float m_foodStamina;
             public float m_foodBurnTime;
             public PieceTable m_buildPieces;
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
@@ -108,7 +105,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public bool m_autoPickup = true;
     public ItemData m_itemData = new ItemData();
     [NonSerialized] private ZNetView m_nview;
     [NonSerialized] private uint m_loadedRevision = uint.MaxValue;
@@ -341,7 +337,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -128,7 +128,6 @@ public class ZoneSystem : MonoBehaviour
     [Serializable]
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
         private SoftReference<GameObject> m_prefab;
 

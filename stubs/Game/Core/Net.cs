@@ -174,7 +174,6 @@ public class ZDOMan
     }
 
     public static long GetSessionID() => s_sessionID;
-    public long GetMyID() => s_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -237,7 +236,6 @@ public class ZPackage
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
 
@@ -280,9 +278,7 @@ public class ZPackage
 public class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName = "";
     public ZDOID m_characterID;
-    public Vector3 m_refPos;
 }
 
 public class ZNet : MonoBehaviour
@@ -311,7 +307,6 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
     public List<PlayerInfo> GetPlayerList()
@@ -359,7 +354,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo, ZNetView view) { if (m_instances.TryGetValue(zdo, out ZNetView v) && v == view) m_instances.Remove(zdo); }
@@ -370,19 +364,6 @@ public class ZNetScene : MonoBehaviour
         ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id));
         return v != null ? v.gameObject : null;
     }
-
-    // Brings back the object a ZDO describes, e.g. after its GameObject was dropped while the ZDO stayed.
-    public GameObject CreateObject(ZDO zdo)
-    {
-        GameObject prefab = zdo != null ? GetPrefab(zdo.GetPrefab()) : null;
-        if (prefab == null) return null;
-        ZNetView.m_useInitZDO = true;
-        ZNetView.m_initZDO = zdo;
-        try { return Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
-        finally { ZNetView.m_useInitZDO = false; ZNetView.m_initZDO = null; }
-    }
-
-    public bool IsAreaReady(Vector3 point) => true;
 
     // The object goes for everyone: its ZDO is removed (this machine owns it) and the GameObject destroyed.
     public void Destroy(GameObject go)
@@ -405,9 +386,6 @@ public class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
-    public bool m_persistent = true;
-    public bool m_distant;
-    public bool m_syncInitialScale;
 
     [NonSerialized] private ZDO m_zdo;
     [NonSerialized] private bool m_initDone;

@@ -39,9 +39,6 @@ public class Piece : MonoBehaviour
         if (m_nview != null && m_nview.IsOwner() && GetCreator() == 0L) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
 
-    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
-
     // What the piece was built from lies on the ground where it stood.
     public void DropResources()
     {
@@ -75,8 +72,6 @@ public class EffectList
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects() => Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab != null);
 
     // The effects fade by themselves after a while, as the game's do.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
@@ -335,11 +330,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
-
-    public void SetInUse(bool inUse)
-    {
-        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
-    }
 
     private void OnDestroyed()
     {

@@ -33,7 +33,6 @@ public static class ZInput
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out Button b) && b.down;
     // The frame counter moves on as a frame starts, so an edge set between frames belongs to the next one.
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out Button b) && b.pressedFrame == Time.frameCount;
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out Button b) && b.releasedFrame == Time.frameCount;
     public static float GetJoyLeftStickX() => s_left.x;
     public static float GetJoyLeftStickY() => s_left.y;
     public static float GetJoyRightStickX() => s_right.x;

@@ -40,8 +40,6 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    public bool IsContainerOpen() => m_currentContainer != null;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
@@ -230,11 +228,6 @@ public class InventoryGrid : MonoBehaviour
         }
     }
 
-    public InventoryElement GetElement(int x, int y)
-    {
-        foreach (var element in m_elements) if (element.m_pos.x == x && element.m_pos.y == y) return element;
-        return null;
-    }
 }
 
 public class InventoryElement : MonoBehaviour

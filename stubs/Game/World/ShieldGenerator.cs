@@ -8,7 +8,6 @@ public class ShieldGenerator : MonoBehaviour, Hoverable, Interactable
     public string m_name = "$piece_shieldgenerator";
     public float m_maxFuel = 10f;
     public float m_defaultFuel;
-    public float m_fuelPerDamage = 0.01f;
     public List<ItemDrop> m_fuelItems = new List<ItemDrop>();
     public GameObject m_shieldDome;
     private ZNetView m_nview;
@@ -46,13 +45,6 @@ public class ShieldGenerator : MonoBehaviour, Hoverable, Interactable
         float fuel = GetFuel();
         if (fuel > m_maxFuel - 1f) return;
         m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
-    }
-
-    // Something struck the dome: it takes fuel in proportion to the damage, and the dome falls when none is left.
-    public void OnHit(float damage)
-    {
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
-            m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, GetFuel() - damage * m_fuelPerDamage));
     }
 
     private void Update()
