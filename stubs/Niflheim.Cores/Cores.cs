@@ -72,12 +72,6 @@ namespace Niflheim.Cores
 
         private static readonly HashSet<CoreTier> Unlocked = new HashSet<CoreTier> { CoreTier.Surtling };
 
-        // Host addition: the local player has earned this tier (found its core, or killed for it).
-        public static void Unlock(CoreTier tier)
-        {
-            Unlocked.Add(tier);
-        }
-
         public static bool Has(CoreTier tier) => Unlocked.Contains(tier);
 
         public static bool Killed(CoreTier tier) => Unlocked.Contains(tier);
