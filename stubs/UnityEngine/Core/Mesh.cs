@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -341,7 +341,7 @@ namespace UnityEngine
 
     public sealed class GraphicsBuffer : IDisposable
     {
-        public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32 }
+        public enum Target { Vertex = 1, Index = 2 }
         internal byte[] data;
         public Target target { get; }
         public int count { get; }

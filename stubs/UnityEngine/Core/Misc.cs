@@ -4,10 +4,10 @@ using System;
 namespace UnityEngine
 {
     public enum Space { World = 0, Self = 1 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
+    public enum ParticleSystemSimulationSpace { Local = 0 }
 
     public sealed class Camera : Behaviour
     {

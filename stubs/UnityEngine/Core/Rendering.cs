@@ -3,14 +3,14 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum BlendMode { Zero = 0, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { Disabled = 0, Never = 1, Always = 8 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
+    [Flags] public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
     public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum VertexAttribute { Position = 0, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum VertexAttribute { Position = 0, Normal, Tangent, Color, TexCoord0 }
     public enum VertexAttributeFormat { Float32 = 0, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
 
     public struct VertexAttributeDescriptor

@@ -1,11 +1,11 @@
 // Stand-in for the Unity engine's UI (UnityEngine.Canvas, CanvasGroup, Font, TextGenerator and the text enums): canvases and groups as data the raycaster and layout read.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold, Italic }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
