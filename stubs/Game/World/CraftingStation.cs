@@ -61,7 +61,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 public class EffectArea : MonoBehaviour
 {
     [System.Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128, FreezingArea = 256 }
+    public enum Type { None = 0, PlayerBase = 4 }
 
     public Type m_type = Type.None;
 }
