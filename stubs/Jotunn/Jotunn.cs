@@ -40,7 +40,7 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { None, Major, Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
