@@ -100,10 +100,6 @@ namespace UnityEngine
         }
 
         public void Invoke(string methodName, float time) => m_invokes.Add(new Engine.Invocation { method = methodName, due = Time.time + time, repeat = -1 });
-        public void CancelInvoke() => m_invokes.Clear();
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
-        public bool IsInvoking(string methodName) => m_invokes.Exists(i => i.method == methodName);
 
         public static void print(object message) => Debug.Log(message);
     }

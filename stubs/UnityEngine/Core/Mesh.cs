@@ -435,16 +435,12 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 p) => m_points[index] = p;
         public Vector3 GetPosition(int index) => m_points[index];
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1;
-        public float endWidth { get; set; } = 1;
         public Color startColor { get; set; } = Color.white;
     }
 
     public sealed class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5;
-        public float startWidth { get; set; } = 1;
-        public float endWidth { get; set; } = 1;
     }
 
     public struct LOD

@@ -8,7 +8,6 @@ namespace UnityEngine.Events
     {
         private UnityAction _calls;
         public void AddListener(UnityAction call) { _calls += call; }
-        public void RemoveListener(UnityAction call) { _calls -= call; }
         public void RemoveAllListeners() { _calls = null; }
         public void Invoke() { _calls?.Invoke(); }
     }
@@ -17,7 +16,6 @@ namespace UnityEngine.Events
     {
         private UnityAction<T0> _calls;
         public void AddListener(UnityAction<T0> call) { _calls += call; }
-        public void RemoveListener(UnityAction<T0> call) { _calls -= call; }
         public void RemoveAllListeners() { _calls = null; }
         public void Invoke(T0 arg0) { _calls?.Invoke(arg0); }
     }
