@@ -101,7 +101,6 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => m_invokes.Add(new Engine.Invocation { method = methodName, due = Time.time + time, repeat = -1 });
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }

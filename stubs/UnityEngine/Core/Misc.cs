@@ -67,8 +67,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public bool loop = true, playOnAwake = true, emission = true, force, inherit, noise, velocity;
-            public int maxParticles = 1000;
-            public float duration = 5;
         }
         internal Data d = new Data();
         private bool? playing;
@@ -117,8 +115,6 @@ namespace UnityEngine
             public ParticleSystemScalingMode scalingMode { get => ps.d.scalingMode; set => ps.d.scalingMode = value; }
             public bool loop { get => ps.d.loop; set => ps.d.loop = value; }
             public bool playOnAwake { get => ps.d.playOnAwake; set => ps.d.playOnAwake = value; }
-            public int maxParticles { get => ps.d.maxParticles; set => ps.d.maxParticles = value; }
-            public float duration { get => ps.d.duration; set => ps.d.duration = value; }
         }
         public struct EmissionModule
         {

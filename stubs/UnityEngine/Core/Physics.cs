@@ -61,7 +61,6 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public float drag { get; set; }
-        public Vector3 velocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }

@@ -90,8 +90,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Color GetPixel(int x, int y) { CheckReadable(); return Texel(x, y); }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public Color GetPixelBilinear(float u, float v) { CheckReadable(); return Sample(u, v); }
         public Color[] GetPixels() { CheckReadable(); return (Color[])px.Clone(); }
         public Color[] GetPixels(int miplevel) => GetPixels();
@@ -179,7 +177,6 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
         public Bounds bounds { get; private set; }
-        public bool packed => false;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default, bool generateFallbackPhysicsShape = false)
         {
