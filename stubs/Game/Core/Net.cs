@@ -147,9 +147,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public bool GetInt(string name, out int value) => GetInt(name.GetStableHashCode(), out value);
     public bool GetFloat(string name, out float value) => GetFloat(name.GetStableHashCode(), out value);
     public bool GetString(string name, out string value) => GetString(name.GetStableHashCode(), out value);
@@ -431,7 +428,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Sent to the owner of the object.
     public void InvokeRPC(string method, params object[] parameters)
