@@ -434,7 +434,6 @@ namespace UnityEngine
         private Vector3[] m_points = new Vector3[0];
         public void SetPosition(int index, Vector3 p) => m_points[index] = p;
         public Vector3 GetPosition(int index) => m_points[index];
-        public bool loop { get; set; }
         public Color startColor { get; set; } = Color.white;
     }
 

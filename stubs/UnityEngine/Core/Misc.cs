@@ -108,20 +108,15 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public MinMaxGradient startColor { get => ps.d.startColor; set => ps.d.startColor = value; }
             public MinMaxCurve startSpeed { get => ps.d.startSpeed; set => ps.d.startSpeed = value; }
-            public MinMaxCurve startSize { get => ps.d.startSize; set => ps.d.startSize = value; }
-            public MinMaxCurve startLifetime { get => ps.d.startLifetime; set => ps.d.startLifetime = value; }
             public MinMaxCurve gravityModifier { get => ps.d.gravityModifier; set => ps.d.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.d.simulationSpace; set => ps.d.simulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => ps.d.scalingMode; set => ps.d.scalingMode = value; }
-            public bool loop { get => ps.d.loop; set => ps.d.loop = value; }
-            public bool playOnAwake { get => ps.d.playOnAwake; set => ps.d.playOnAwake = value; }
         }
         public struct EmissionModule
         {
             private readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.d.emission; set => ps.d.emission = value; }
-            public MinMaxCurve rateOverTime { get => ps.d.rateOverTime; set => ps.d.rateOverTime = value; }
         }
         public struct ForceOverLifetimeModule
         {
