@@ -65,7 +65,6 @@ public class Character : MonoBehaviour
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
-    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public virtual float GetMaxHealth() => m_health;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : 0f;
 

@@ -275,7 +275,6 @@ public class ZPackage
 public class ZNetPeer
 {
     public long m_uid;
-    public ZDOID m_characterID;
 }
 
 public class ZNet : MonoBehaviour

@@ -27,7 +27,6 @@ public class Piece : MonoBehaviour
     public PieceCategory m_category;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public bool m_canBeRemoved = true;
     [NonSerialized] private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
@@ -97,7 +96,6 @@ public class WearNTear : MonoBehaviour
     public GameObject m_wet;
     public bool m_autoCreateFragments = true;
     public GameObject[] m_fragmentRoots;
-    public float m_health = 100f;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public Action m_onDestroyed;
