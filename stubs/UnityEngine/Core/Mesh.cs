@@ -384,7 +384,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public int sortingOrder { get; set; }
         public Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
@@ -434,7 +433,6 @@ namespace UnityEngine
         private Vector3[] m_points = new Vector3[0];
         public void SetPosition(int index, Vector3 p) => m_points[index] = p;
         public Vector3 GetPosition(int index) => m_points[index];
-        public Color startColor { get; set; } = Color.white;
     }
 
     public sealed class TrailRenderer : Renderer
