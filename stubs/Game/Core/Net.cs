@@ -134,9 +134,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vecs, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_bytes, hash, defaultValue);
     public bool GetInt(int hash, out int value) => m_ints.TryGetValue(hash, out value);
     public bool GetFloat(int hash, out float value) => m_floats.TryGetValue(hash, out value);
     public bool GetString(int hash, out string value) => m_strings.TryGetValue(hash, out value);
