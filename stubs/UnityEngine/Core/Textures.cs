@@ -49,7 +49,6 @@ namespace UnityEngine
     {
         internal bool readable = true;
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; } = 1;
         public override bool isReadable => readable;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
