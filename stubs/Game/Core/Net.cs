@@ -134,9 +134,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vecs, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_bytes, hash, defaultValue);
     public bool GetInt(int hash, out int value) => m_ints.TryGetValue(hash, out value);
     public bool GetFloat(int hash, out float value) => m_floats.TryGetValue(hash, out value);
     public bool GetString(int hash, out string value) => m_strings.TryGetValue(hash, out value);
@@ -147,9 +144,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public bool GetInt(string name, out int value) => GetInt(name.GetStableHashCode(), out value);
     public bool GetFloat(string name, out float value) => GetFloat(name.GetStableHashCode(), out value);
     public bool GetString(string name, out string value) => GetString(name.GetStableHashCode(), out value);
@@ -174,7 +168,6 @@ public class ZDOMan
     }
 
     public static long GetSessionID() => s_sessionID;
-    public long GetMyID() => s_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -237,7 +230,6 @@ public class ZPackage
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
 
@@ -280,9 +272,6 @@ public class ZPackage
 public class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName = "";
-    public ZDOID m_characterID;
-    public Vector3 m_refPos;
 }
 
 public class ZNet : MonoBehaviour
@@ -311,7 +300,6 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
     public List<PlayerInfo> GetPlayerList()
@@ -359,7 +347,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo, ZNetView view) { if (m_instances.TryGetValue(zdo, out ZNetView v) && v == view) m_instances.Remove(zdo); }
@@ -370,19 +357,6 @@ public class ZNetScene : MonoBehaviour
         ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id));
         return v != null ? v.gameObject : null;
     }
-
-    // Brings back the object a ZDO describes, e.g. after its GameObject was dropped while the ZDO stayed.
-    public GameObject CreateObject(ZDO zdo)
-    {
-        GameObject prefab = zdo != null ? GetPrefab(zdo.GetPrefab()) : null;
-        if (prefab == null) return null;
-        ZNetView.m_useInitZDO = true;
-        ZNetView.m_initZDO = zdo;
-        try { return Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
-        finally { ZNetView.m_useInitZDO = false; ZNetView.m_initZDO = null; }
-    }
-
-    public bool IsAreaReady(Vector3 point) => true;
 
     // The object goes for everyone: its ZDO is removed (this machine owns it) and the GameObject destroyed.
     public void Destroy(GameObject go)
@@ -405,9 +379,6 @@ public class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
-    public bool m_persistent = true;
-    public bool m_distant;
-    public bool m_syncInitialScale;
 
     [NonSerialized] private ZDO m_zdo;
     [NonSerialized] private bool m_initDone;
@@ -453,7 +424,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Sent to the owner of the object.
     public void InvokeRPC(string method, params object[] parameters)

@@ -26,7 +26,6 @@ namespace UnityEngine
         [NotCopied] internal bool m_awoken, m_started, m_live;
         [NotCopied] internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
         [NotCopied] internal readonly List<Engine.Invocation> m_invokes = new List<Engine.Invocation>();
-        public bool useGUILayout { get; set; } = true;
 
         // Brings the messages up to date with the object's state: Awake on first activation, then OnEnable/OnDisable.
         internal void Refresh()
@@ -101,13 +100,7 @@ namespace UnityEngine
         }
 
         public void Invoke(string methodName, float time) => m_invokes.Add(new Engine.Invocation { method = methodName, due = Time.time + time, repeat = -1 });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add(new Engine.Invocation { method = methodName, due = Time.time + time, repeat = repeatRate });
-        public void CancelInvoke() => m_invokes.Clear();
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
-        public bool IsInvoking(string methodName) => m_invokes.Exists(i => i.method == methodName);
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -163,7 +156,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -187,18 +179,6 @@ namespace UnityEngine
                 return false;
             }
         }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     public class ScriptableObject : Object

@@ -4,10 +4,10 @@ using System;
 namespace UnityEngine
 {
     public enum Space { World = 0, Self = 1 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
+    public enum ParticleSystemSimulationSpace { Local = 0 }
 
     public sealed class Camera : Behaviour
     {
@@ -21,9 +21,6 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public int cullingMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0);
-        public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
-        public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
-        public float aspect => pixelHeight == 0 ? 1 : (float)pixelWidth / pixelHeight;
 
         // The first enabled, active camera tagged "MainCamera", as the engine looks it up.
         public static Camera main
@@ -47,36 +44,6 @@ namespace UnityEngine
             gameObject.layer = other.gameObject.layer;
         }
 
-        public Vector3 WorldToViewportPoint(Vector3 world)
-        {
-            var p = transform.InverseTransformPoint(world);
-            float x, y;
-            if (orthographic) { x = p.x / (orthographicSize * aspect); y = p.y / orthographicSize; }
-            else
-            {
-                var f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
-                var z = Math.Abs(p.z) < 1e-6f ? 1e-6f : p.z;
-                x = p.x * f / aspect / z; y = p.y * f / z;
-            }
-            return new Vector3((x + 1) / 2, (y + 1) / 2, p.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 world)
-        {
-            var v = WorldToViewportPoint(world);
-            return new Vector3(rect.x * Screen.width + v.x * pixelWidth, rect.y * Screen.height + v.y * pixelHeight, v.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 screen)
-        {
-            float x = (screen.x - rect.x * Screen.width) / pixelWidth * 2 - 1, y = (screen.y - rect.y * Screen.height) / pixelHeight * 2 - 1;
-            Vector3 p;
-            if (orthographic) p = new Vector3(x * orthographicSize * aspect, y * orthographicSize, screen.z);
-            else
-            {
-                var t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2);
-                p = new Vector3(x * t * aspect * screen.z, y * t * screen.z, screen.z);
-            }
-            return transform.TransformPoint(p);
-        }
     }
 
     public sealed class Light : Behaviour
@@ -85,9 +52,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
     }
 
     public sealed class ParticleSystemRenderer : Renderer { }
@@ -102,8 +67,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public bool loop = true, playOnAwake = true, emission = true, force, inherit, noise, velocity;
-            public int maxParticles = 1000;
-            public float duration = 5;
         }
         internal Data d = new Data();
         private bool? playing;
@@ -114,10 +77,7 @@ namespace UnityEngine
         public InheritVelocityModule inheritVelocity => new InheritVelocityModule(this);
         public NoiseModule noise => new NoiseModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-        public bool isPlaying => playing ?? (d.playOnAwake && gameObject.activeInHierarchy);
-        public bool isStopped => !isPlaying;
         public void Play(bool withChildren = true) => Each(withChildren, p => p.playing = true);
-        public void Stop(bool withChildren = true) => Each(withChildren, p => p.playing = false);
         private void Each(bool withChildren, Action<ParticleSystem> a)
         {
             if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) a(p);
@@ -148,22 +108,15 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public MinMaxGradient startColor { get => ps.d.startColor; set => ps.d.startColor = value; }
             public MinMaxCurve startSpeed { get => ps.d.startSpeed; set => ps.d.startSpeed = value; }
-            public MinMaxCurve startSize { get => ps.d.startSize; set => ps.d.startSize = value; }
-            public MinMaxCurve startLifetime { get => ps.d.startLifetime; set => ps.d.startLifetime = value; }
             public MinMaxCurve gravityModifier { get => ps.d.gravityModifier; set => ps.d.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.d.simulationSpace; set => ps.d.simulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => ps.d.scalingMode; set => ps.d.scalingMode = value; }
-            public bool loop { get => ps.d.loop; set => ps.d.loop = value; }
-            public bool playOnAwake { get => ps.d.playOnAwake; set => ps.d.playOnAwake = value; }
-            public int maxParticles { get => ps.d.maxParticles; set => ps.d.maxParticles = value; }
-            public float duration { get => ps.d.duration; set => ps.d.duration = value; }
         }
         public struct EmissionModule
         {
             private readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.d.emission; set => ps.d.emission = value; }
-            public MinMaxCurve rateOverTime { get => ps.d.rateOverTime; set => ps.d.rateOverTime = value; }
         }
         public struct ForceOverLifetimeModule
         {
