@@ -146,9 +146,11 @@ namespace QUAVEVIO.Tests
             Assert.Equal(5f, ring.m_radius);
 
             int a = Terminal(x + 30, "piece_quavevio_automation");
+            Place("smelter", x + 32, 2);
             Seat(a);
             World.Do("key Escape");
-            Assert.Contains("Automation Terminal\nSurtling core  5 m\n0 machines in reach", World.Do($"hover {a}"));
+            // The count is of the machines on the line, not of those in reach.
+            Assert.Contains("Automation Terminal\nSurtling core  5 m\n0 machines on this line", World.Do($"hover {a}"));
         }
 
         [Fact]
