@@ -489,6 +489,9 @@ namespace QUAVEVIO
             var names = new System.Text.StringBuilder();
             bool stopped = false;
             QUAVEVIOPlugin.Log.LogInfo("sweep: started");
+            // The engine runs a coroutine up to its first wait inside StartCoroutine, so one frame
+            // is waited first: StartSweep then sets _sweep before even an empty sweep clears it.
+            yield return null;
 
             foreach (Stand.Slot slot in slots)
             {

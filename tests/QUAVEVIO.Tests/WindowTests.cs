@@ -431,7 +431,7 @@ namespace QUAVEVIO.Tests
                 "give CoreSurtling 2", "place piece_quavevio_automation 3 0", "place smelter 3 3", "use 1", "click No more tutorials",
                 "click bag 8 ctrl", "click Choose machines", "click Tick all", "click Done", "click Refill", "wait 1", "key Tab",
                 "place piece_quavevio_terminal 0 0", "use 3", "click bag 8 ctrl", "click Settings", "click Customize",
-                "wait 2", "click Try every choice", "wait 6",
+                "wait 2", "type \"Search things...\" zzzz", "click Try every choice", "click Save", "type zzzz candle", "click Try every choice", "wait 6",
             });
             var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + System.IO.Path.Combine(bin, "example.dll") + "\" --dev \"" + commands + "\"")
             {
@@ -452,6 +452,7 @@ namespace QUAVEVIO.Tests
             Assert.Contains("line: smelter(Clone) refill Fuel: room for 20, nothing usable in 0 input chest(s)", log);
             Assert.Contains("preview: saved ", log);
             Assert.Contains("sweep: sheet 01", log);
+            Assert.DoesNotContain("sweep: still running", log);
             foreach (string png in new[] { "opened.png", "sweep-01.png" })
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, System.IO.File.ReadAllBytes(System.IO.Path.Combine(pictures, png)).Take(4).ToArray());
         }
