@@ -349,11 +349,15 @@ namespace Example
                     break;
                 default:
                     // A held button stays down for half a second, long enough for what reads it
-                    // as held.
+                    // as held. Buttons named after "with" are down along with it, as a trigger is
+                    // held while A is pressed.
+                    string[] with = w.SkipWhile(b => b != "with").Skip(1).ToArray();
+                    foreach (string b in with) ZInput.SetButton(b, true);
                     ZInput.SetButton(w[1], true);
                     Engine.Step(Frame);
                     if (w.Length > 2 && w[2] == "hold") Run(0.5f);
                     ZInput.SetButton(w[1], false);
+                    foreach (string b in with) ZInput.SetButton(b, false);
                     break;
             }
         }

@@ -466,6 +466,7 @@ namespace QUAVEVIO
             _pad.Layer = PadLayer;
             _pad.Back = BackOut;
             _pad.Close = CloseOut;
+            _pad.Confirm = SplitOk;
             _pad.Page = PadPage;
             _pad.Hints = PadHints;
             _pad.Default = PadDefault;

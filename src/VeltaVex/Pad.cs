@@ -25,7 +25,7 @@ internal class Pad : MonoBehaviour
     private const float Repeat = 0.25f;
 
     public Func<Transform> Layer;
-    public Action Back, Close;
+    public Action Back, Close, Confirm;
     public Func<GameObject, int, bool> Page;
     public Func<string> Hints;
     public Func<Transform, GameObject> Default;
@@ -238,6 +238,12 @@ internal class Pad : MonoBehaviour
         if (field != null)
         {
             field.ActivateInputField();
+            return;
+        }
+        // A dial has no click of its own, so A on it confirms its dialog, as Return does.
+        if (button == PointerEventData.InputButton.Left && at.GetComponent<Slider>() != null)
+        {
+            Confirm?.Invoke();
             return;
         }
         PointerEventData e = new PointerEventData(EventSystem.current) { button = button, position = Centre(at) };

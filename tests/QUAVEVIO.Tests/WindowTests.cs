@@ -381,6 +381,13 @@ namespace QUAVEVIO.Tests
             Assert.Contains("Text: OK", Screen());
             World.Do("pad JoyButtonB");
             Assert.DoesNotContain("Text: OK", Screen());
+            // Asked again, the d-pad sets the amount and A on the dial takes it, as Return does.
+            PadTo(StorageSlot("Stone"));
+            PadWith("JoyLTrigger", "pad JoyButtonA");
+            World.Do("pad JoyDPadLeft");
+            World.Do("pad JoyButtonA");
+            Assert.Matches(@"(?m)^amount: 52$", Screen());
+            World.Do("pad JoyButtonB");
 
             // The bumpers page the chest list; B steps back out of it, then closes the window.
             PadTo("Chests");
