@@ -848,7 +848,7 @@ namespace QUAVEVIO
                 // whenever their maximum is above zero.
                 bool hasFuel = _smelter != null ? _smelter.m_fuelItem != null : fuelMax > 0f;
                 if (hasFuel && fuelMax > 0f)
-                    parts.Add(Txt.T("quavevio_fuel_amount", Mathf.CeilToInt(zdo.GetFloat(ZDOVars.s_fuel, 0f)),
+                    parts.Add(Txt.T("quavevio_fuel_amount", Mathf.CeilToInt(FuelNow),
                         Mathf.RoundToInt(fuelMax)));
                 if (_smelter != null && _smelter.m_maxOre > 0)
                     parts.Add(Txt.T("quavevio_queue_amount", zdo.GetInt(ZDOVars.s_queued, 0), _smelter.m_maxOre));

@@ -236,6 +236,8 @@ namespace QUAVEVIO
                 // This sets the rotation outright and replaces any turn made for OnEnd.
                 go.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
                 Drawn(go, holder, out box);
+                // Measured by its picture again, now that it is turned.
+                if (byPicture && Painted(go, holder, out painted)) box = painted;
             }
 
             float longestSide = Mathf.Max(box.size.x, Mathf.Max(box.size.y, box.size.z));
@@ -436,7 +438,7 @@ namespace QUAVEVIO
                 Matrix4x4 relativeToHolder = holder.worldToLocalMatrix;
                 foreach (MeshRenderer mr in go.GetComponentsInChildren<MeshRenderer>(true))
                 {
-                    if (!Showing(mr.transform, go.transform)) continue;
+                    if (!mr.enabled || !Showing(mr.transform, go.transform)) continue;
                     MeshFilter mf = mr.GetComponent<MeshFilter>();
                     Material m = mr.sharedMaterial;
                     if (mf == null || mf.sharedMesh == null || m == null) continue;
@@ -516,7 +518,7 @@ namespace QUAVEVIO
                 // These renderers draw effects, not a mesh, and would make the box too large.
                 if (r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer)
                     continue;
-                if (!Showing(r.transform, go.transform)) continue;
+                if (!r.enabled || !Showing(r.transform, go.transform)) continue;
                 Mesh mesh = null;
                 if (r is SkinnedMeshRenderer smr) mesh = smr.sharedMesh;
                 else { MeshFilter mf = r.GetComponent<MeshFilter>(); if (mf != null) mesh = mf.sharedMesh; }

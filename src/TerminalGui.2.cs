@@ -544,8 +544,9 @@ namespace QUAVEVIO
 
             // A last, part-filled sheet is written too; its unused tiles stay black.
             if (sheet != null) WriteSheet(sheet, cells, ++sheetNo, names);
-            // The draft goes back only while the settings are still open on the same terminal.
-            if (terminal != null && SettingsOpen && _terminal == terminal) terminal.DraftLine = before;
+            // The draft goes back unless it was dropped meanwhile, as hiding the window or opening
+            // another terminal does.
+            if (terminal != null && terminal.Unsaved) terminal.DraftLine = before;
 
             QUAVEVIOPlugin.Log.LogInfo("sweep: " + (stopped ? "stopped" : "finished") + ", " + tried
                                   + " choices on " + sheetNo + " sheets");

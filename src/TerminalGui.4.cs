@@ -147,7 +147,7 @@ namespace QUAVEVIO
                     if (max <= 0) { Say(player, Txt.T("quavevio_say_no_room")); return; }
                     // The dialog only opens when there is more than one amount to choose from.
                     if (max > 1) OpenSplit(slot, r, r.Sample, max, Math.Min(one, max));
-                    else Hold(slot, r, r.Sample, one);
+                    else Hold(slot, r, r.Sample, max);
                 }
                 else Hold(slot, r, r.Sample, one);
                 return;

@@ -562,6 +562,8 @@ namespace QUAVEVIO
             if (over) _previewFar = Mathf.Max(0.05f, _previewFar - Input.mouseScrollDelta.y * 0.25f);
 
             PadPreview();
+            // Short of straight up or down, so the camera never passes over the pole.
+            _previewTilt = Mathf.Clamp(_previewTilt, -89f, 89f);
 
             Transform terminal = _terminal.transform;
             // Aims 0.72 above the terminal's origin. The pan is turned by the terminal's rotation,

@@ -439,6 +439,7 @@ namespace QUAVEVIO.Tests
                 "click bag 8 ctrl", "click Choose machines", "click Tick all", "click Done", "click Refill", "wait 1", "key Tab",
                 "place piece_quavevio_terminal 0 0", "use 3", "click bag 8 ctrl", "click Settings", "click Customize",
                 "wait 2", "type \"Search things...\" zzzz", "click Try every choice", "click Save", "type zzzz candle", "click Try every choice", "wait 6",
+                "type candle light", "click Try every choice", "use 3", "click Settings", "click Customize", "screen",
             });
             var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + System.IO.Path.Combine(bin, "example.dll") + "\" --dev \"" + commands + "\"")
             {
@@ -460,6 +461,8 @@ namespace QUAVEVIO.Tests
             Assert.Contains("preview: saved ", log);
             Assert.Contains("sweep: sheet 01", log);
             Assert.DoesNotContain("sweep: still running", log);
+            // Using the terminal again stops a sweep, and the stand it was showing comes back.
+            Assert.Matches(@"sweep: stopped[\s\S]*text: <color=#9e9178>Saved</color>", log);
             foreach (string png in new[] { "opened.png", "sweep-01.png" })
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, System.IO.File.ReadAllBytes(System.IO.Path.Combine(pictures, png)).Take(4).ToArray());
         }
