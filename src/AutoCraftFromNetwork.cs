@@ -330,10 +330,10 @@ internal static class Patch_Inventory_RemoveItemByName
         // When the bag covers everything, the original runs untouched.
         if (fromBag >= amount) return true;
 
-        int short_ = amount - fromBag;
-        int took = Network.Take(name, short_, itemQuality, worldLevelBased);
-        if (took < short_)
-            QUAVEVIOPlugin.Log.LogWarning($"wanted {short_} more {name} from the network and found {took}; a chest changed or is in use");
+        int shortfall = amount - fromBag;
+        int took = Network.Take(name, shortfall, itemQuality, worldLevelBased);
+        if (took < shortfall)
+            QUAVEVIOPlugin.Log.LogWarning($"wanted {shortfall} more {name} from the network and found {took}; a chest changed or is in use");
 
         // What the bag alone covers is the game's to take; we took the rest already.
         amount = fromBag;

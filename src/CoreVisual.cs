@@ -132,7 +132,7 @@ internal static class CoreVisual
     {
         // A built stand draws the core at 0.55 of its size. With CoreScale 2 and size 1, that
         // gives 1.1.
-        return Vector3.one * QUAVEVIOPlugin.CoreScale.Value * (Stand.Built ? 0.55f : 1f) * size;
+        return Vector3.one * QUAVEVIOPlugin.CoreScale.Value * (Stand.Built ? Stand.CoreShrink : 1f) * size;
     }
 
     private class Spin : MonoBehaviour

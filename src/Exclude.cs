@@ -32,10 +32,10 @@ namespace QUAVEVIO
         {
             if (c == null) return Txt.T("quavevio_container");
             var zdo = Writeback.Zdo(c);
-            string n = zdo?.GetString(ZDOVars.s_text);
+            string text = zdo?.GetString(ZDOVars.s_text);
             // A sign text that is only whitespace falls back to the chest's own name.
-            if (!string.IsNullOrEmpty(n) && n.Trim().Length > 0)
-                return n.Trim();
+            if (!string.IsNullOrEmpty(text) && text.Trim().Length > 0)
+                return text.Trim();
             string raw = string.IsNullOrEmpty(c.m_name) ? c.name : c.m_name;
             // Localized only when the localization instance exists; otherwise the raw name is
             // returned.

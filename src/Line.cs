@@ -66,7 +66,7 @@ namespace QUAVEVIO
         {
             var list = new List<Container>();
             // A line at tier 0 reaches no chests.
-            if (line == null || line.Tier == 0) return list;
+            if (line == null || line.Tier == Niflheim.Cores.CoreTier.None) return list;
             // The scan uses the line creator's access and wards, not the local player's. Opt-outs
             // are still included.
             foreach (Container c in Indexer.AllInRange(line.transform.position, line.EffectiveRadius,

@@ -468,14 +468,14 @@ namespace QUAVEVIO
                             // corners alone.
                             for (int f = 0; f + 2 < tris.Length; f += 3)
                             {
-                                int a = tris[f], b2 = tris[f + 1], c = tris[f + 2];
+                                int a = tris[f], b = tris[f + 1], c = tris[f + 2];
                                 // The pairs ai 0..6 and bi 0..6-ai give 28 points per triangle,
                                 // the corners among them.
                                 for (int ai = 0; ai <= 6; ai++)
                                     for (int bi = 0; bi <= 6 - ai; bi++)
                                     {
                                         float wa = ai / 6f, wb = bi / 6f, wc = 1f - wa - wb;
-                                        Vector2 uv = uvs[a] * wa + uvs[b2] * wb + uvs[c] * wc;
+                                        Vector2 uv = uvs[a] * wa + uvs[b] * wb + uvs[c] * wc;
                                         // Only the fractional part is used, so tiled UVs wrap into
                                         // the picture. The 128 must match the size asked of
                                         // ReadSmall, as the index below takes a 128 by 128 grid.
@@ -483,7 +483,7 @@ namespace QUAVEVIO
                                         int py = Mathf.Clamp((int)((uv.y - Mathf.Floor(uv.y)) * 128), 0, 127);
                                         if (pixels[py * 128 + px].a < keep) continue;
                                         // The point's own position in the holder.
-                                        Vector3 p = toHolder.MultiplyPoint3x4(verts[a] * wa + verts[b2] * wb + verts[c] * wc);
+                                        Vector3 p = toHolder.MultiplyPoint3x4(verts[a] * wa + verts[b] * wb + verts[c] * wc);
                                         // The first point starts a box of no size. A default
                                         // Bounds would wrongly take in the origin.
                                         if (!found) { box = new Bounds(p, Vector3.zero); found = true; }

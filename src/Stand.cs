@@ -153,7 +153,7 @@ namespace QUAVEVIO
         private static readonly Bounds Outline = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(0.6f, 1f, 0.6f));
 
         /// <summary>Where a core rests on its holder.</summary>
-        public static readonly Vector3 CoreAt = new Vector3(0.210f, 1.19f, -0.21f);
+        public static readonly Vector3 CoreAt = new Vector3(HolderX, 1.19f, HolderZ);
 
         private static readonly Dictionary<string, Material> Pictured = new Dictionary<string, Material>();
 
@@ -359,7 +359,7 @@ namespace QUAVEVIO
                 sawn.name = TopRound;
                 // Passing 0 (TopAsMade) gives the default shape for this wood: round only for
                 // Corewood.
-                bool cap = RoundTop(index, 0);
+                bool cap = RoundTop(index, TopAsMade);
                 sawn.SetActive(cap);
                 square.SetActive(!cap);
             }

@@ -14,12 +14,12 @@ namespace QUAVEVIO
     {
         public static Material StandardMaterial()
         {
-            var wood = Stand.Prefab("SurtlingCore");
-            if (wood != null)
+            var core = Stand.Prefab("SurtlingCore");
+            if (core != null)
             {
                 // Inactive children are searched too, and the first material on the "Standard"
                 // shader wins.
-                foreach (var r in wood.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (var r in core.GetComponentsInChildren<MeshRenderer>(true))
                 {
                     if (r.sharedMaterial != null && r.sharedMaterial.shader != null && r.sharedMaterial.shader.name == "Standard")
                     {
@@ -172,18 +172,18 @@ namespace QUAVEVIO
                         for (var p = 0; p < shader.GetPropertyCount(); p++)
                         {
                             var name = shader.GetPropertyName(p);
-                            var name_type = shader.GetPropertyType(p);
+                            var propertyType = shader.GetPropertyType(p);
                             named.Append(name).Append(' ');
                             // Only Float and Range properties are zeroed; names match by
                             // case-insensitive substring.
-                            if (name_type != UnityEngine.Rendering.ShaderPropertyType.Float
-                                && name_type != UnityEngine.Rendering.ShaderPropertyType.Range)
+                            if (propertyType != UnityEngine.Rendering.ShaderPropertyType.Float
+                                && propertyType != UnityEngine.Rendering.ShaderPropertyType.Range)
                             {
                                 continue;
                             }
-                            var n = name.ToLowerInvariant();
-                            if (!(n.Contains("push") || n.Contains("sway") || n.Contains("ripple")
-                                || n.Contains("wind") || n.Contains("valuenoise")))
+                            var lower = name.ToLowerInvariant();
+                            if (!(lower.Contains("push") || lower.Contains("sway") || lower.Contains("ripple")
+                                || lower.Contains("wind") || lower.Contains("valuenoise")))
                             {
                                 continue;
                             }

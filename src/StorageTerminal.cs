@@ -458,7 +458,7 @@ namespace QUAVEVIO
         /// <summary>Whether a shelf still fits in the store.</summary>
         private static bool FitsOnStand(string line)
         {
-            return line != null && line.Length <= MostItemsLine && line.Split(';').Length <= 24;
+            return line != null && line.Length <= MostItemsLine && line.Split(';').Length <= Stand.MostItems;
         }
 
         // A stand cannot be used past the wards that guard it.
@@ -535,22 +535,22 @@ namespace QUAVEVIO
         /// <summary>The wear the stand is shown at, from 0 to 3.</summary>
         public float Wear
         {
-            get => Valid ? Mathf.Clamp((float)(Sent(WearKey) ?? _nview.GetZDO().GetFloat(WearKey, 1f)), 0f, 3f) : 1f;
-            set { if (Valid) { float v = Mathf.Clamp(value, 0f, 3f); Change(WearKey, v); Stand.ApplyWear(transform, v, false); } }
+            get => Valid ? Mathf.Clamp((float)(Sent(WearKey) ?? _nview.GetZDO().GetFloat(WearKey, 1f)), 0f, MostWear) : 1f;
+            set { if (Valid) { float v = Mathf.Clamp(value, 0f, MostWear); Change(WearKey, v); Stand.ApplyWear(transform, v, false); } }
         }
 
         /// <summary>How strongly the tier glows out of the stand, from 0 (none)
         /// to 2 (twice as strong as the default).</summary>
         public float Glow
         {
-            get => Valid ? Mathf.Clamp((float)(Sent(GlowKey) ?? _nview.GetZDO().GetFloat(GlowKey, 1f)), 0f, 2f) : 1f;
+            get => Valid ? Mathf.Clamp((float)(Sent(GlowKey) ?? _nview.GetZDO().GetFloat(GlowKey, 1f)), 0f, MostGlow) : 1f;
             set
             {
                 if (!Valid)
                 {
                     return;
                 }
-                float v = Mathf.Clamp(value, 0f, 2f);
+                float v = Mathf.Clamp(value, 0f, MostGlow);
                 Change(GlowKey, v);
                 // The lit state records what it drew, so Update does not draw
                 // it again.

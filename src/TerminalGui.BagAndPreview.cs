@@ -29,11 +29,11 @@ namespace QUAVEVIO
 
             //Both buttons work on what the bag currently holds, so they sit between the
             //bag's left edge and the window's rather than as a band across the bottom.
-            float buttonX = width * 0.5f - invW * 0.5f - 40f - 75f;
+            float buttonX = width * 0.5f - invW * 0.5f - SideButtonGap - 75f;
             // With width 1000 and invW 500, buttonX is 500 - 250 - 115 = 135.
             _stashButton = Widgets.MakeButton(t, new Vector2(buttonX, colTop - SideButtonDrop), SideButtonW,
                 Txt.T("quavevio_button_store"), RunStash);
-            _combineButton = Widgets.MakeButton(t, new Vector2(buttonX, colTop - SideButtonDrop - 36f), SideButtonW,
+            _combineButton = Widgets.MakeButton(t, new Vector2(buttonX, colTop - SideButtonDrop - SideButtonStep), SideButtonW,
                 Txt.T("quavevio_button_combine"), RunCombine);
 
             _inventoryArea = Widgets.Area(t, colTop, InventoryColumns, inventoryRows, 0.5f);
@@ -47,7 +47,7 @@ namespace QUAVEVIO
             {
                 Image baglane = Widgets.Fill("bagscroll", t, new Color(0, 0, 0, 0.45f));
                 Widgets.Place(baglane.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, 1f),
-                    new Vector2(invW * 0.5f + 2f, colTop), new Vector2(10f, inventoryRows * InventoryLabelX - 4f));
+                    new Vector2(invW * 0.5f + 2f, colTop), new Vector2(BagScrollW, inventoryRows * InventoryLabelX - 4f));
 
                 Image handle = Widgets.Fill("handle", baglane.transform, Widgets.Dim);
                 Widgets.Stretch(handle.rectTransform);
@@ -72,11 +72,11 @@ namespace QUAVEVIO
             float logX = invW * 0.5f + LogGap;
             // The log fills what is left between its left edge and 62 short of the window's right
             // half.
-            float logW = width * 0.5f - 62f - logX;
+            float logW = width * 0.5f - Edge - logX;
             Widgets.Label(t, new Vector2(logX, colTop + HeadingRise), new Vector2(logW, 24f),
                 14, orange, TextAnchor.MiddleLeft, 0.5f).text = Txt.T("quavevio_recent");
 
-            _logText = Widgets.Label(t, new Vector2(logX, colTop - 10f), new Vector2(logW, inventoryRows * InventoryLabelX - 10f),
+            _logText = Widgets.Label(t, new Vector2(logX, colTop - LogDrop), new Vector2(logW, inventoryRows * InventoryLabelX - LogDrop),
                 13, beige, TextAnchor.UpperLeft, 0.5f);
             _logText.supportRichText = true;
             _logText.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -161,7 +161,7 @@ namespace QUAVEVIO
             root.transform.SetParent(parent, false);
             // Room for an arrow, 36 wide, at each end of the label.
             Widgets.Place((RectTransform)root.transform, anchor, new Vector2(0.5f, 1f), pos,
-                new Vector2(36f + PagerLabelW + 36f, 24f));
+                new Vector2(PagerArrowW + PagerLabelW + PagerArrowW, PagerH));
 
             Pager pager = new Pager { Root = root };
 
@@ -170,7 +170,7 @@ namespace QUAVEVIO
             pager.Back = PagerArrow(root.transform, 0f, delegate { turn(-1); }, out pager.BackText);
             pager.Next = PagerArrow(root.transform, 1f, delegate { turn(1); }, out pager.NextText);
 
-            pager.Label = Widgets.Label(root.transform, new Vector2(36f, 0f), new Vector2(PagerLabelW, 24f),
+            pager.Label = Widgets.Label(root.transform, new Vector2(PagerArrowW, 0f), new Vector2(PagerLabelW, PagerH),
                 13, Widgets.Dim, TextAnchor.MiddleCenter);
 
             // Pagers start hidden and are remembered in _pagers.
@@ -181,7 +181,7 @@ namespace QUAVEVIO
 
         private static Button PagerArrow(Transform parent, float side, Action click, out Text text)
         {
-            GameObject go = GUIManager.Instance.CreateButton("", parent, new Vector2(side, 0.5f), new Vector2(side, 0.5f), Vector2.zero, 36f, 24f);
+            GameObject go = GUIManager.Instance.CreateButton("", parent, new Vector2(side, 0.5f), new Vector2(side, 0.5f), Vector2.zero, PagerArrowW, PagerH);
             Widgets.Place((RectTransform)go.transform, new Vector2(side, 0.5f), new Vector2(side, 0.5f), Vector2.zero);
 
             Button button = go.GetComponent<Button>();
@@ -492,7 +492,7 @@ namespace QUAVEVIO
                 _previewPan += view * Vector3.right * (stick.x * 1.2f * dt);
                 _previewPan += view * Vector3.up * (stick.y * 1.2f * dt);
                 // The pan never goes more than 3 units from the focus point.
-                _previewPan = Vector3.ClampMagnitude(_previewPan, 3f);
+                _previewPan = Vector3.ClampMagnitude(_previewPan, PanReach);
                 return;
             }
             // At full stick, turns 120 degrees a second and tilts 80.
@@ -555,7 +555,7 @@ namespace QUAVEVIO
                 float step = _previewFar * 0.0016f;
                 _previewPan -= view * Vector3.right * (moved.x * step);
                 _previewPan -= view * Vector3.up * (moved.y * step);
-                _previewPan = Vector3.ClampMagnitude(_previewPan, 3f);
+                _previewPan = Vector3.ClampMagnitude(_previewPan, PanReach);
             }
 
             //The wheel zooms.
@@ -604,7 +604,7 @@ namespace QUAVEVIO
             _refused++;
             // Once due, the prompt stays due until ForgetRefusals, however many more refusals
             // follow.
-            if (_refused >= 3) _readDue = true;
+            if (_refused >= Strikes) _readDue = true;
             // With the window open, the prompt shows at once instead of waiting for the next open.
             if (IsOpen) _instance.SyncReading();
         }

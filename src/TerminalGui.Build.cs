@@ -68,7 +68,7 @@ namespace QUAVEVIO
         {
             _peek = Widgets.PopBox("peek", t, new Vector2(0f, 1f));
 
-            _peekTitle = Widgets.Label(_peek, new Vector2(8f, -6f), new Vector2(300f, 18f), 13, GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f);
+            _peekTitle = Widgets.Label(_peek, new Vector2(PeekPad, -6f), new Vector2(300f, 18f), 13, GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f);
             _peekTitle.horizontalOverflow = HorizontalWrapMode.Overflow;
 
             float step = 37f;
@@ -77,7 +77,7 @@ namespace QUAVEVIO
                 Image cell = Widgets.Fill("cell", _peek, new Color(0f, 0f, 0f, 0.45f), false);
                 // Eight cells fit per row, 37 apart. Cell 9 lands in column 1 of row 1, at (45,
                 // -67).
-                Widgets.Place(cell.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(8f + (i % 8) * step, -30f - (i / 8) * step), new Vector2(PeekCell, PeekCell));
+                Widgets.Place(cell.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(PeekPad + (i % PeekCols) * step, -30f - (i / PeekCols) * step), new Vector2(PeekCell, PeekCell));
 
                 Image icon = Widgets.Fill("icon", cell.transform, Color.white, false);
                 Widgets.Place(icon.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(30f, 30f));
@@ -208,14 +208,14 @@ namespace QUAVEVIO
 
             _peekTitle.text = name + (icons.Count == 0 ? "   " + Txt.T("quavevio_empty") : "");
             float step = 37f;
-            int cols = Mathf.Min(shown, 8);
+            int cols = Mathf.Min(shown, PeekCols);
             int rows = Mathf.CeilToInt(shown / 8f);
             // The width fits either the cell grid or the title, whichever is wider. Eight cells
             // give 16 + 8 × 37 - 3 = 309.
-            float width = Mathf.Max(16f + cols * step - 3f, _peekTitle.preferredWidth + 16f);
+            float width = Mathf.Max(16f + cols * step - PeekGap, _peekTitle.preferredWidth + 16f);
             // Each row adds 37, less the 3 unit gap after the last row. Two rows give 38 + 71 =
             // 109, and no cells give 34 for the title alone.
-            float height = 38f + (rows > 0 ? rows * step - 3f : -4f);
+            float height = 38f + (rows > 0 ? rows * step - PeekGap : -4f);
             _peek.sizeDelta = new Vector2(width, height);
             _peek.SetAsLastSibling();
             _peek.gameObject.SetActive(true);
@@ -373,7 +373,7 @@ namespace QUAVEVIO
             if (_sortBy != null)
             {
                 // Any _sort value other than 1 shows as name.
-                _sortBy.text = _sort == 1 ? Txt.T("quavevio_sort_count") : Txt.T("quavevio_sort_name");
+                _sortBy.text = _sort == SortByCount ? Txt.T("quavevio_sort_count") : Txt.T("quavevio_sort_name");
             }
 
             if (_sortWay != null)
@@ -389,7 +389,7 @@ namespace QUAVEVIO
                 return _arrowUp;
             }
 
-            Texture2D now = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+            Texture2D texture = new Texture2D(32, 32, TextureFormat.RGBA32, false);
             Color[] pixels = new Color[32 * 32];
             for (int x = 0; x < 32; x++)
             {
@@ -405,10 +405,10 @@ namespace QUAVEVIO
                     pixels[x * 32 + y] = new Color(1f, 1f, 1f, on ? 1f : 0f);
                 }
             }
-            now.SetPixels(pixels);
-            now.Apply(false);
-            now.filterMode = FilterMode.Bilinear;
-            _arrowUp = Sprite.Create(now, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 100f);
+            texture.SetPixels(pixels);
+            texture.Apply(false);
+            texture.filterMode = FilterMode.Bilinear;
+            _arrowUp = Sprite.Create(texture, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 100f);
             return _arrowUp;
         }
 
@@ -489,7 +489,7 @@ namespace QUAVEVIO
             // The scale never exceeds 1 and leaves 24 px on each side. A 1000 px wide canvas gives
             // (1000 - 48) / 1084 ≈ 0.878. The 0.01 floor keeps the scale positive on a tiny
             // canvas.
-            float zoom = Mathf.Min(1f, Mathf.Max(0.01f, (area.x - 48f) / width), Mathf.Max(0.01f, (area.y - 48f) / height));
+            float zoom = Mathf.Min(1f, Mathf.Max(0.01f, (area.x - FitMargin) / width), Mathf.Max(0.01f, (area.y - FitMargin) / height));
             _panel.transform.localScale = new Vector3(zoom, zoom, 1f);
             _scale = zoom;
         }
@@ -534,10 +534,10 @@ namespace QUAVEVIO
 
         private void BuildHeader(Transform t, float width)
         {
-            _title = Widgets.LabelAt(Txt.T("quavevio_piece_storage"), t, new Vector2(0f, 1f), new Vector2(62f, TitleY), 20, GUIManager.Instance.ValheimOrange, width * 0.5f, TextAnchor.MiddleLeft);
+            _title = Widgets.LabelAt(Txt.T("quavevio_piece_storage"), t, new Vector2(0f, 1f), new Vector2(Edge, TitleY), 20, GUIManager.Instance.ValheimOrange, width * 0.5f, TextAnchor.MiddleLeft);
 
             _coreSlot = Widgets.MakeSlot(this, t, SlotKind.Core, 0);
-            Widgets.Place((RectTransform)_coreSlot.transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-62f, SocketY));
+            Widgets.Place((RectTransform)_coreSlot.transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-Edge, SocketY));
 
             _radiusText = Widgets.LabelAt("", t, new Vector2(1f, 1f), Vector2.zero, 14, GUIManager.Instance.ValheimBeige, ReadoutW, TextAnchor.MiddleLeft);
 
@@ -559,15 +559,15 @@ namespace QUAVEVIO
 
             float x = 306f;
 
-            _toolbar.Add(Widgets.LabelAt(Txt.T("quavevio_sort"), t, new Vector2(0f, 1f), new Vector2(x, -66f), 15, gold, 48f, TextAnchor.MiddleLeft).gameObject);
-            x += 48f;
+            _toolbar.Add(Widgets.LabelAt(Txt.T("quavevio_sort"), t, new Vector2(0f, 1f), new Vector2(x, -66f), 15, gold, SortCaptionW, TextAnchor.MiddleLeft).gameObject);
+            x += SortCaptionW;
             // _sort toggles between 0 (name) and 1 (count).
-            Button sortBy = Widgets.MakeButton(t, new Vector2(x + 45f, SortY), SortByW, Txt.T("quavevio_sort_name"), delegate { _sort = _sort == 0 ? 1 : 0; PaintSort(); Refresh(); });
+            Button sortBy = Widgets.MakeButton(t, new Vector2(x + 45f, SortY), SortByW, Txt.T("quavevio_sort_name"), delegate { _sort = _sort == SortByName ? SortByCount : SortByName; PaintSort(); Refresh(); });
             _sortBy = Widgets.LabelOf(sortBy);
             _toolbar.Add(sortBy.gameObject);
 
             x += 96f;
-            Button sortWay = Widgets.MakeButton(t, new Vector2(x + 18f, SortY), 36f, "", delegate { _descending = !_descending; PaintSort(); Refresh(); });
+            Button sortWay = Widgets.MakeButton(t, new Vector2(x + 18f, SortY), SortWayW, "", delegate { _descending = !_descending; PaintSort(); Refresh(); });
             _toolbar.Add(sortWay.gameObject);
             GameObject arrowObj = new GameObject("arrow", typeof(RectTransform), typeof(Image));
             arrowObj.transform.SetParent(sortWay.transform, false);
@@ -589,14 +589,14 @@ namespace QUAVEVIO
                 labels.Add(Categories.Shown((Category)i));
             }
 
-            Pick(t, ref x, Txt.T("quavevio_show"), FilterCaptionW, 130f, labels, delegate (int value) { _filter = value; _page = 0; Refresh(); });
+            Pick(t, ref x, Txt.T("quavevio_show"), FilterCaptionW, FilterW, labels, delegate (int value) { _filter = value; _page = 0; Refresh(); });
 
             Button chests = Widgets.MakeButton(t, new Vector2(x + 50f, SortY), ChestsButtonW, Txt.T("quavevio_chests_title"), delegate { OpenPicker(3); });
             _chestsLabel = Widgets.LabelOf(chests);
             _chestsButton = chests.gameObject;
             Widgets.Place((RectTransform)_chestsButton.transform, new Vector2(1f, 1f), new Vector2(1f, 0.5f), new Vector2(-130f, SortY));
             // The left offset of 30 clears the 24 px chest icon placed at x = 8.
-            _chestsLabel.rectTransform.offsetMin = new Vector2(30f, _chestsLabel.rectTransform.offsetMin.y);
+            _chestsLabel.rectTransform.offsetMin = new Vector2(ChestPictureRoom, _chestsLabel.rectTransform.offsetMin.y);
 
             Sprite picture = ChestPicture();
             if (picture != null)
@@ -627,12 +627,12 @@ namespace QUAVEVIO
             _toolbar.Add(obj);
             // x is passed by ref, so the next control starts after this dropdown plus a 24 unit
             // gap.
-            x += w + 24f;
+            x += w + ToolGap;
         }
 
         private void BuildStorage(Transform t)
         {
-            _storageArea = Widgets.Area(t, -130f, StorageColumns, 7, 0.5f);
+            _storageArea = Widgets.Area(t, -130f, StorageColumns, StorageRows, 0.5f);
             _storagePager = MakePager(t, new Vector2(0.5f, 1f), new Vector2(0f, -554f), delegate (int step) { PageStorage(step); });
 
             Widgets.Inset(_storageArea);

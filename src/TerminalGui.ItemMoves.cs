@@ -655,7 +655,7 @@ namespace QUAVEVIO
             _log.Insert(0, new LogLine { Text = text, Ok = ok });
             // The newest line goes in at the top and the log keeps at most 9, so the oldest falls
             // off the bottom.
-            if (_log.Count > 9) _log.RemoveAt(_log.Count - 1);
+            if (_log.Count > LogLines) _log.RemoveAt(_log.Count - 1);
 
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < _log.Count; i++)

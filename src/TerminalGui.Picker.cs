@@ -30,7 +30,7 @@ namespace QUAVEVIO
             {
                 var card = new MachineCard();
                 var bg = Widgets.Fill("card", parent, new Color(0f, 0f, 0f, 0.32f), false);
-                Widgets.Place(bg.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(width, 54f));
+                Widgets.Place(bg.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(width, CardH));
                 card.Root = bg.gameObject;
 
                 var t = bg.transform;
@@ -85,7 +85,7 @@ namespace QUAVEVIO
             private static GameObject Pipe(Transform card, float side, out Image bar, Action onClick)
             {
                 GameObject go = Widgets.Fill("pipe", card, new Color(0f, 0f, 0f, 0f), true).gameObject;
-                Widgets.Place(go.transform as RectTransform, new Vector2(side, 0.5f), new Vector2(1f - side, 0.5f), Vector2.zero, new Vector2(30f, 36f));
+                Widgets.Place(go.transform as RectTransform, new Vector2(side, 0.5f), new Vector2(1f - side, 0.5f), Vector2.zero, new Vector2(PipeLen, 36f));
                 var b = go.AddComponent<Button>();
                 // NO TINT ON PRESS OR HOVER. THE BAR'S OWN COLOUR IS WHAT SHOWS THE PIPE'S STATE.
                 b.transition = Selectable.Transition.None;
@@ -368,7 +368,7 @@ namespace QUAVEVIO
 
                 // THE BOX: A TITLE, A HINT, THE SEARCH ROW, 12 ROWS OF
                 // 30 PIXELS AND THE FOOTER.
-                float boxH = 86f + 12f * 30f + 60f;
+                float boxH = ListTop + Visible * RowStep + Foot;
                 // THE LIST WIDTH: 800 - 60 = 740. THE LIST RUNS FROM 20 TO 760, AND THE 10-WIDE
                 // TRACK SITS AT 770..780, INSIDE THE RIGHT MARGIN.
                 float cw = BoxW - 3f * Margin;
@@ -407,11 +407,11 @@ namespace QUAVEVIO
                 _scroll.direction = Scrollbar.Direction.TopToBottom;
                 // MAPS THE SCROLLBAR'S 0..1 VALUE TO THE FIRST SHOWN ENTRY. WITH 30 ENTRIES, MAX
                 // IS 18, AND A VALUE OF 0.5 PUTS ENTRY 9 AT THE TOP.
-                _scroll.onValueChanged.AddListener(delegate(float a)
+                _scroll.onValueChanged.AddListener(delegate(float value)
                 {
                     // 12 OR FEWER ENTRIES GIVE MAX 0, SO THE TOP ROW STAYS AT 0.
                     int max = Mathf.Max(0, List().Count - Visible);
-                    int next = Mathf.RoundToInt(a * max);
+                    int next = Mathf.RoundToInt(value * max);
                     // A DRAG SENDS MANY VALUES, SO THIS REPAINTS ONLY WHEN THE TOP ENTRY ACTUALLY
                     // CHANGES.
                     if (next != _top) { _top = next; Paint(); }
@@ -462,7 +462,7 @@ namespace QUAVEVIO
                 canvasGroup.interactable = false;
                 GameObject ghostGrip = new GameObject("grip", typeof(RectTransform));
                 ghostGrip.transform.SetParent(ghost.transform, false);
-                Widgets.Place(ghostGrip.transform as RectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(2f, 0f), new Vector2(PeekHead, 28f));
+                Widgets.Place(ghostGrip.transform as RectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(2f, 0f), new Vector2(PeekHead, RowH));
                 Widgets.GripLines(ghostGrip.transform, GUIManager.Instance.ValheimOrange);
                 _ghostIcon = Widgets.Fill("icon", ghost.transform, Color.white, false);
                 Widgets.Place(_ghostIcon.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(DistW, 0f), new Vector2(PeekHead, PeekHead));

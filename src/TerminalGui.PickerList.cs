@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 // THE PICKER'S OTHER HALF: WHAT OPENS, FILLS, SCROLLS AND REORDERS
-// THE LIST THAT TERMINALGUI.10.CS BUILDS.
+// THE LIST THAT TERMINALGUI.PICKER.CS BUILDS.
 namespace QUAVEVIO
 {
     internal partial class TerminalGui : MonoBehaviour

@@ -46,18 +46,18 @@ namespace QUAVEVIO
                 row.High = high;
                 // the image the words turn into: one texture, strokes drawn onto it, one line of
                 // runes under each line the words wrapped to
-                var words = new GameObject("runes", typeof(RectTransform), typeof(RawImage));
-                words.transform.SetParent(_readingLines, false);
-                Widgets.Place((RectTransform)words.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+                var runes = new GameObject("runes", typeof(RectTransform), typeof(RawImage));
+                runes.transform.SetParent(_readingLines, false);
+                Widgets.Place((RectTransform)runes.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                     new Vector2(24f, 0f), new Vector2(ReadingW - 48f, high));
-                var image = words.GetComponent<RawImage>();
+                var image = runes.GetComponent<RawImage>();
                 // The image has the label's size and line count, so the rune lines sit where the
                 // wrapped words do.
                 image.texture = RuneLines(texts[i], Mathf.RoundToInt(ReadingW - 48f), Mathf.RoundToInt(high), lines);
                 image.color = RuneInk;
                 // The image must not take clicks meant for the tick box.
                 image.raycastTarget = false;
-                row.Runes = words.AddComponent<CanvasGroup>();
+                row.Runes = runes.AddComponent<CanvasGroup>();
 
                 ReadCheck(row, i);
                 _readRows.Add(row);
@@ -67,12 +67,12 @@ namespace QUAVEVIO
         }
         // fades each row between its words and its runes, shows the current row's tick box,
         // and stacks the rows, the question and the answers downward
-        void StepReading(bool at = false)
+        void StepReading(bool atOnce = false)
         {
             if (_reading == null) return;
             // A step of 1 snaps to the target. Otherwise unscaled time keeps the fade running
             // while game time is slowed or stopped.
-            float step = at ? 1f : Time.unscaledDeltaTime * ReadFade;
+            float step = atOnce ? 1f : Time.unscaledDeltaTime * ReadFade;
             for (int i = 0; i < _readRows.Count; i++)
             {
                 var r = _readRows[i];
@@ -100,7 +100,7 @@ namespace QUAVEVIO
                 ((RectTransform)r.Check.transform).anchoredPosition = new Vector2(24f, y);
                 y -= 8f;
                 // The gap shrinks with the box's alpha, so the rows below slide up as it fades.
-                y -= 30f * r.Check.alpha;
+                y -= ReadCheckH * r.Check.alpha;
             }
             y -= 8f;
             // .., then the question, then its two answers
@@ -142,7 +142,7 @@ namespace QUAVEVIO
             if (RuneCache.TryGetValue(key, out Texture2D ready) && ready != null) return ready;
             // Tags are stripped so markup is never drawn as runes. The swaps run in this order, so
             // "TH" and "NG" become single characters before any one-letter swap.
-            string text2 = Regex.Replace(text, "<[^>]*>", "").ToUpperInvariant()
+            string spelled = Regex.Replace(text, "<[^>]*>", "").ToUpperInvariant()
                 .Replace("TH", "@").Replace("NG", "#").Replace("X", "KS").Replace("Q", "K").Replace("Z", "S");
             Color[] px = new Color[w * h];
             // Each wrapped line gets an equal share of the height, e.g. h = 60 with 3 lines gives
@@ -150,7 +150,7 @@ namespace QUAVEVIO
             float high = (float)h / lines;
             int wrapped = 0;
             int at = 0;
-            foreach (string word in text2.Split(new[] { ' ', '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (string word in spelled.Split(new[] { ' ', '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
             {
                 // Every letter is reckoned at 10 pixels, so a five-letter word needs 50.
                 int need = word.Length * 10;
@@ -243,7 +243,7 @@ namespace QUAVEVIO
                 away = away.sqrMagnitude > 1e-4f ? away.normalized : -player.transform.forward;
                 try
                 {
-                    _softLandingUntil = Time.time + 6f;
+                    _softLandingUntil = Time.time + SoftLandingTime;
                     // The push is tilted upward by 0.35 before normalising.
                     player.ApplyPushback((away + Vector3.up * 0.35f).normalized, Knockback);
                     player.Stagger(away);
@@ -276,20 +276,20 @@ namespace QUAVEVIO
             BuildCustomize(_settings.transform);
 
             // the first page
-            var box = Widgets.Dialog("main", _settings.transform, new Vector2(420f, 322f), out Transform f);
-            Widgets.Label(f, new Vector2(HeadingRise, -12f), new Vector2(380f, 26f), 18,
+            var box = Widgets.Dialog("main", _settings.transform, new Vector2(420f, 322f), out Transform body);
+            Widgets.Label(body, new Vector2(HeadingRise, -12f), new Vector2(380f, 26f), 18,
                 Jotunn.Managers.GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f).text = Txt.T("quavevio_settings");
-            _tipsToggle = Widgets.LabelOf(Widgets.MakeButton(f, new Vector2(210f, -68f), SideButtonW * 2.4f,
+            _tipsToggle = Widgets.LabelOf(Widgets.MakeButton(body, new Vector2(210f, -68f), SideButtonW * 2.4f,
                 "", ToggleTips));
-            Widgets.MakeButton(f, new Vector2(210f, -108f), SideButtonW * 2.4f,
+            Widgets.MakeButton(body, new Vector2(210f, -108f), SideButtonW * 2.4f,
                 Txt.T("quavevio_reset_tutorials"), ResetTips);
-            _lightLabel = Widgets.Label(f, new Vector2(32f, -134f), new Vector2(356f, PeekHead), 15,
+            _lightLabel = Widgets.Label(body, new Vector2(32f, -134f), new Vector2(356f, PeekHead), 15,
                 Jotunn.Managers.GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f);
             _lightLabel.supportRichText = true;
             // the slider's callback is handed in when it is made, not added after
-            _lightSlider = ValueSlider(f, 348f, -172f, 1f, FrameLightChanged);
-            Widgets.MakeButton(f, new Vector2(210f, -218f), SideButtonW * 2.4f, Txt.T("quavevio_customize"), OpenCustomize);
-            Widgets.MakeButton(f, new Vector2(210f, -280f), SideButtonW * 0.8f, Txt.T("quavevio_button_done"), AskToCloseSettings);
+            _lightSlider = ValueSlider(body, 348f, -172f, 1f, FrameLightChanged);
+            Widgets.MakeButton(body, new Vector2(210f, -218f), SideButtonW * 2.4f, Txt.T("quavevio_customize"), OpenCustomize);
+            Widgets.MakeButton(body, new Vector2(210f, -280f), SideButtonW * 0.8f, Txt.T("quavevio_button_done"), AskToCloseSettings);
             box.gameObject.AddComponent<QuavevioDragSink>();
 
             _mainBox = box.gameObject;
@@ -461,16 +461,16 @@ namespace QUAVEVIO
             // The dim layer has no button, so clicking outside the dialog does not close it.
             dim.gameObject.AddComponent<QuavevioDragSink>();
 
-            var box = Widgets.Dialog("box", _confirm.transform, new Vector2(460f, SideButtonW), out Transform f);
+            var box = Widgets.Dialog("box", _confirm.transform, new Vector2(460f, SideButtonW), out Transform body);
             box.gameObject.AddComponent<QuavevioDragSink>();
-            Widgets.Label(f, new Vector2(HeadingRise, -14f), new Vector2(420f, 26f), 18,
+            Widgets.Label(body, new Vector2(HeadingRise, -14f), new Vector2(420f, 26f), 18,
                 Jotunn.Managers.GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f).text = Txt.T("quavevio_unsaved_changes");
-            Widgets.Label(f, new Vector2(HeadingRise, SliderYLine), new Vector2(420f, 40f), 14,
+            Widgets.Label(body, new Vector2(HeadingRise, SliderYLine), new Vector2(420f, 40f), 14,
                 Jotunn.Managers.GUIManager.Instance.ValheimBeige, TextAnchor.UpperLeft, 0f).text = Txt.T("quavevio_unsaved_text");
-            _confirmKeep = Widgets.MakeButton(f, new Vector2(84f, -116f), 130f, Txt.T("quavevio_keep_editing"), CloseConfirm);
-            Widgets.MakeButton(f, new Vector2(230f, -116f), 120f, Txt.T("quavevio_discard"),
+            _confirmKeep = Widgets.MakeButton(body, new Vector2(84f, -116f), 130f, Txt.T("quavevio_keep_editing"), CloseConfirm);
+            Widgets.MakeButton(body, new Vector2(230f, -116f), 120f, Txt.T("quavevio_discard"),
                 () => { DiscardChanges(); CloseConfirm(); CloseSettings(); });
-            Widgets.MakeButton(f, new Vector2(380f, -116f), 120f, Txt.T("quavevio_save"),
+            Widgets.MakeButton(body, new Vector2(380f, -116f), 120f, Txt.T("quavevio_save"),
                 () => { if (!SaveStand()) { CloseConfirm(); return; } CloseConfirm(); CloseSettings(); });
             _confirm.SetActive(false);
         }
@@ -489,7 +489,7 @@ namespace QUAVEVIO
         void TipHover(QuavevioSlot slot)
         {
             _tipSlot = slot;
-            _tipDue = Time.unscaledTime + 0.5f;
+            _tipDue = Time.unscaledTime + TipDelay;
             // Hiding forces a refill, since StepTipBox fills the box only when it comes up.
             HideTipBox();
         }

@@ -26,8 +26,8 @@ namespace QUAVEVIO
                 new Vector2(width, 138));
 
             // Below the items area (26 for its heading, 138 tall), with a 4 gap.
-            float p = top - 26 - 138 - 4;
-            _pickedLabel = Widgets.Label(b, new Vector2(left, p), new Vector2(width, PeekHead),
+            float pickedY = top - 26 - 138 - 4;
+            _pickedLabel = Widgets.Label(b, new Vector2(left, pickedY), new Vector2(width, PeekHead),
                 14, GUIManager.Instance.ValheimBeige, TextAnchor.MiddleLeft);
             _pickedLabel.supportRichText = true;
 
@@ -35,7 +35,7 @@ namespace QUAVEVIO
             _itemControls.transform.SetParent(b, false);
             var c = (RectTransform)_itemControls.transform;
             Widgets.Place(c, new Vector2(0, 1), new Vector2(0, 1),
-                new Vector2(left, p - 26),
+                new Vector2(left, pickedY - 26),
                 new Vector2(width, 118));
 
             // 62 is the label column and 16 is the two 8-wide gaps between columns. A width of 380
@@ -80,14 +80,14 @@ namespace QUAVEVIO
                 Txt.T("quavevio_delete"), DeletePicked);
 
             // Below the controls block (26 heading, 118 tall), one label height lower.
-            float f = p - 26 - 118 - PeekHead;
-            _saveLabel = Widgets.Label(b, new Vector2(left, f + 11), new Vector2(width - 200, PeekHead),
+            float saveY = pickedY - 26 - 118 - PeekHead;
+            _saveLabel = Widgets.Label(b, new Vector2(left, saveY + 11), new Vector2(width - 200, PeekHead),
                 14, GUIManager.Instance.ValheimBeige, TextAnchor.MiddleLeft);
             _saveLabel.supportRichText = true;
 
-            _discardButton = Widgets.MakeButton(b, new Vector2(left + width - 148, f), 92,
+            _discardButton = Widgets.MakeButton(b, new Vector2(left + width - 148, saveY), 92,
                 Txt.T("quavevio_discard"), DiscardChanges);
-            _saveButton = Widgets.MakeButton(b, new Vector2(left + width - 48, f), 92,
+            _saveButton = Widgets.MakeButton(b, new Vector2(left + width - 48, saveY), 92,
                 Txt.T("quavevio_save"), SaveChanges);
         }
 
@@ -297,7 +297,7 @@ namespace QUAVEVIO
         {
             Image fill = Widgets.Fill("chip", row, chosen ? Widgets.Amber : (rim ?? Widgets.BoxEdge), true);
             Widgets.Place(fill.rectTransform, new Vector2(0, 1), new Vector2(0, 1),
-                new Vector2(cell % across * ChipStep, -cell / across * ChipStep), new Vector2(40, 40));
+                new Vector2(cell % across * ChipStep, -cell / across * ChipStep), new Vector2(ChipSize, ChipSize));
             Button button = fill.gameObject.AddComponent<Button>();
             button.transition = Selectable.Transition.None;
             button.onClick.AddListener(() => onClick());
@@ -320,7 +320,7 @@ namespace QUAVEVIO
             }
             else if (!string.IsNullOrEmpty(words))
             {
-                Text label = Widgets.Label(fill.transform, Vector2.zero, new Vector2(40, 40), 10,
+                Text label = Widgets.Label(fill.transform, Vector2.zero, new Vector2(ChipSize, ChipSize), 10,
                     Widgets.Dim, TextAnchor.MiddleCenter);
                 Widgets.Stretch(label.rectTransform, 0);
                 // Without an icon, the first six characters of the name are shown.
@@ -379,8 +379,8 @@ namespace QUAVEVIO
             PaintAmount(_wearLabel, "quavevio_stand_wear", wear);
 
             // The picker's option order has to follow the numeric values of Float.
-            int mad = (int)_terminal.Float;
-            if (_floatPick != null && _floatPick.value != mad) _floatPick.SetValueWithoutNotify(mad);
+            int style = (int)_terminal.Float;
+            if (_floatPick != null && _floatPick.value != style) _floatPick.SetValueWithoutNotify(style);
         }
 
         private static void PaintAmount(Text label, string key, float amount)

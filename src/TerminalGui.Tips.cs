@@ -268,13 +268,13 @@ namespace QUAVEVIO
 
         private void PaintTip()
         {
-            var l = _tipRun[_tipAt];
+            var lesson = _tipRun[_tipAt];
             bool last = _tipAt == _tipRun.Count - 1;
             // The step counter appears only when a run has more than one step.
             _tipTitle.text = _tipRun.Count > 1
-                ? l.Title + "   <color=#9e9178>" + Txt.T("quavevio_n_of_m", _tipAt + 1, _tipRun.Count) + "</color>"
-                : l.Title;
-            _tipText.text = l.Text;
+                ? lesson.Title + "   <color=#9e9178>" + Txt.T("quavevio_n_of_m", _tipAt + 1, _tipRun.Count) + "</color>"
+                : lesson.Title;
+            _tipText.text = lesson.Text;
             _tipNext.text = last ? Txt.T("quavevio_tip_got_it") : Txt.T("quavevio_tip_next");
             // The text's height sizes the box.
             _tipText.rectTransform.sizeDelta = new Vector2(368f, 0f);
@@ -405,8 +405,8 @@ namespace QUAVEVIO
                 Root = new GameObject("offline", typeof(RectTransform));
                 Root.transform.SetParent(t, false);
                 var area = (RectTransform)Root.transform;
-                Widgets.Place(area, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -96f),
-                    new Vector2(width, height + 130f - 96f));
+                Widgets.Place(area, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -ViewTop),
+                    new Vector2(width, height + HeaderH - ViewTop));
                 Widgets.Inset(area);
                 var body = GUIManager.Instance.AveriaSerifBold;
                 var heading = GUIManager.Instance.NorseBold != null ? GUIManager.Instance.NorseBold : body;
@@ -452,7 +452,7 @@ namespace QUAVEVIO
                 {
                     var slot = Widgets.MakeSlot(_w, _recipePop, SlotKind.Display, i);
                     Widgets.Place((RectTransform)slot.transform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
-                        new Vector2(10f + i * InventoryLabelX, 0f), new Vector2(56f, 56f));
+                        new Vector2(RecipePad + i * InventoryLabelX, 0f), new Vector2(56f, 56f));
                     ShowItem(slot, null, 0);
                     _recipeSlots.Add(slot);
                 }

@@ -104,15 +104,15 @@ namespace QUAVEVIO
                 if (_refusing)
                 {
                     // The fade runs on unscaled time, so it still plays while the game is paused.
-                    // The value falls from 1 to 0 over RefuseTime. Halfway through, a is 0.5 and
+                    // The value falls from 1 to 0 over RefuseTime. Halfway through, fade is 0.5 and
                     // each background sits 40% of the way to amber. Reaching 0 restores Idle and
                     // the dim caption, then stops the fade.
-                    float a = Mathf.Clamp01(1f - (Time.unscaledTime - _refusedAt) / RefuseTime);
-                    PaintCaption(a);
+                    float fade = Mathf.Clamp01(1f - (Time.unscaledTime - _refusedAt) / RefuseTime);
+                    PaintCaption(fade);
                     foreach (var rung in Ladder)
                         if (rung != null && rung.Background != null)
-                            rung.Background.color = Color.Lerp(rung.Idle, Widgets.Amber, a * 0.8f);
-                    if (a <= 0f) _refusing = false;
+                            rung.Background.color = Color.Lerp(rung.Idle, Widgets.Amber, fade * 0.8f);
+                    if (fade <= 0f) _refusing = false;
                 }
 
                 // Only the waiting pedestal pulses; online it is steady and quiet.
@@ -364,7 +364,7 @@ namespace QUAVEVIO
                 go.transform.SetParent(t, false);
                 Root = (RectTransform)go.transform;
                 Widgets.Place(Root, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-                    new Vector2(0f, -96f), new Vector2(width, height));
+                    new Vector2(0f, -ViewTop), new Vector2(width, height));
                 Widgets.Inset(Root);
 
                 var bold = GUIManager.Instance.AveriaSerifBold;
@@ -497,20 +497,19 @@ namespace QUAVEVIO
                         card.QueueText.text = Txt.T("quavevio_queue_amount", machine.Queued, machine.QueueMax);
                     }
 
-                    // on is the feeding flag and off is the collecting flag. Starved is only asked
-                    // when feeding and blocked only when collecting.
-                    bool on = machine.Flag(fill), off = machine.Flag(take);
-                    string starved = on ? machine.Starved(_inputs) : null;
-                    string blocked = off ? machine.Blocked(_outputs) : null;
+                    // Starved is only asked when feeding and blocked only when collecting.
+                    bool feeding = machine.Flag(fill), collecting = machine.Flag(take);
+                    string starved = feeding ? machine.Starved(_inputs) : null;
+                    string blocked = collecting ? machine.Blocked(_outputs) : null;
                     card.PipeIn.SetActive(machine.CanRefill);
-                    ((Graphic)card.PipeInBar).color = !on ? PipeOff : starved != null ? PipeStuck : PipeOn;
+                    card.PipeInBar.color = !feeding ? PipeOff : starved != null ? PipeStuck : PipeOn;
                     card.PipeOut.SetActive(machine.CanCollect);
-                    ((Graphic)card.PipeOutBar).color = !off ? PipeOff : blocked != null ? PipeStuck : PipeOn;
+                    card.PipeOutBar.color = !collecting ? PipeOff : blocked != null ? PipeStuck : PipeOn;
 
                     card.FillCheck.SetActive(machine.CanRefill);
-                    card.FillTick.enabled = on;
+                    card.FillTick.enabled = feeding;
                     card.TakeCheck.SetActive(machine.CanCollect);
-                    card.TakeTick.enabled = off;
+                    card.TakeTick.enabled = collecting;
 
                     // A starved note wins over a blocked one.
                     card.Note.text = starved ?? blocked ?? "";
@@ -535,7 +534,7 @@ namespace QUAVEVIO
                             card.SeenIn = machine.MovedInAt;
                             Run(card.RunIn, machine.MovedIn, ref card.RunInAt);
                         }
-                        else if (on && !machine.Mine && (machine.FuelNow > card.LastFuel + 0.5f || machine.Queued > card.LastQueue))
+                        else if (feeding && !machine.Mine && (machine.FuelNow > card.LastFuel + 0.5f || machine.Queued > card.LastQueue))
                             Run(card.RunIn, null, ref card.RunInAt);
                         if (machine.MovedOutAt > card.SeenOut)
                         {
@@ -557,7 +556,7 @@ namespace QUAVEVIO
                     // made.
                     card.Progress.rectTransform.anchorMax = new Vector2(making ? Mathf.Clamp01(progress) : 0f, 0f);
                     // The name is dimmed only when neither pipe is ticked.
-                    card.Name.color = on || off ? GUIManager.Instance.ValheimBeige : Widgets.Unticked;
+                    card.Name.color = feeding || collecting ? GUIManager.Instance.ValheimBeige : Widgets.Unticked;
                 }
             }
 

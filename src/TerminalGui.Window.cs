@@ -234,7 +234,7 @@ namespace QUAVEVIO
                 return;
             }
             // The panel closes once the player is more than 6 units from the terminal.
-            if (Vector3.Distance(player.transform.position, _terminal.transform.position) > 6f)
+            if (Vector3.Distance(player.transform.position, _terminal.transform.position) > CloseDistance)
             {
                 Hide();
                 return;
@@ -610,7 +610,7 @@ namespace QUAVEVIO
         {
             // The next refresh is set before the early returns, so even a refresh that bails waits
             // out the half second.
-            _nextRefresh = Time.time + 0.5f;
+            _nextRefresh = Time.time + RefreshSeconds;
             Player player = Player.m_localPlayer;
             if (_terminal == null || player == null || _panel == null)
             {
@@ -682,9 +682,7 @@ namespace QUAVEVIO
             // Squared distance gives the same order as distance without a square root.
             _inRange.Sort((a, b) =>
             {
-                Vector3 pa = a.transform.position - here;
-                float da = pa.sqrMagnitude;
-                return da.CompareTo((b.transform.position - here).sqrMagnitude);
+                return (a.transform.position - here).sqrMagnitude.CompareTo((b.transform.position - here).sqrMagnitude);
             });
 
             List<Container> containers = _inRange.FindAll(c => !Exclude.IsExcluded(c));
@@ -801,9 +799,9 @@ namespace QUAVEVIO
             {
                 int feeders = 0;
                 int drawers = 0;
-                foreach (Container square in _inRange)
+                foreach (Container container in _inRange)
                 {
-                    LineMark mark = Line.Get(_terminal, square);
+                    LineMark mark = Line.Get(_terminal, container);
                     // One container can be both an input and an output, and it is then counted in
                     // both.
                     if ((mark & LineMark.Input) != 0)
@@ -893,7 +891,7 @@ namespace QUAVEVIO
             if (_coreSlot != null)
             {
                 RectTransform socket = (RectTransform)_coreSlot.transform;
-                socket.localScale = auto ? new Vector3(0.7f, 0.7f, 1f) : Vector3.one;
+                socket.localScale = auto ? new Vector3(SocketScaleLine, SocketScaleLine, 1f) : Vector3.one;
                 socket.anchoredPosition = new Vector2(-62f, auto ? SocketYLine : SocketY);
             }
             if (_radiusText != null)
@@ -944,7 +942,7 @@ namespace QUAVEVIO
 
         private int Compare(Row a, Row b)
         {
-            int result = _sort == 1 ? a.Total.CompareTo(b.Total) : string.Compare(NameOf(a), NameOf(b), System.StringComparison.OrdinalIgnoreCase);
+            int result = _sort == SortByCount ? a.Total.CompareTo(b.Total) : string.Compare(NameOf(a), NameOf(b), System.StringComparison.OrdinalIgnoreCase);
             if (result == 0)
             {
                 // The key breaks ties so that rows with equal names or totals keep a fixed order

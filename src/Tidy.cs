@@ -46,7 +46,7 @@ namespace QUAVEVIO
                 }
             }
 
-            int chestsMerged = 0;
+            int stacksEmptied = 0;
             var touched = new HashSet<Container>();
             System.Func<Container, int> priority = Priority.Remembered();
             foreach (List<Slot> stacks in buckets.Values)
@@ -89,7 +89,7 @@ namespace QUAVEVIO
                     if (taken.m_stack <= 0)
                     {
                         stacks[give].Container.GetInventory().RemoveItem(taken);
-                        chestsMerged++;
+                        stacksEmptied++;
                         give--;
                     }
                 }
@@ -98,7 +98,7 @@ namespace QUAVEVIO
             {
                 Writeback.Commit(c);
             }
-            return chestsMerged;
+            return stacksEmptied;
         }
     }
 }

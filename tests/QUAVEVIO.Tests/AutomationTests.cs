@@ -55,7 +55,7 @@ namespace QUAVEVIO.Tests
 
         // ---- jobs
 
-        // 20: the supply and output grids, the machine cards with their gauges, what is being made,
+        // The supply and output grids, the machine cards with their gauges, what is being made,
         // why a machine waits, and the pages of cards.
         [Fact]
         public void LineViewShowsGridsCardsReasonsAndPages()
@@ -106,7 +106,7 @@ namespace QUAVEVIO.Tests
             Assert.Single(Regex.Matches(s, "text: Campfire"));
         }
 
-        // 21: machines in reach switched onto the line, chests marked as its supply or output.
+        // Machines in reach switched onto the line, chests marked as its supply or output.
         [Fact]
         public void ChoosingMachinesAndChestsBuildsTheLine()
         {
@@ -144,7 +144,7 @@ namespace QUAVEVIO.Tests
             Assert.DoesNotContain("text: Smelter", s);
         }
 
-        // 22: each card switches refilling and collecting on and off for its machine.
+        // Each card switches refilling and collecting on and off for its machine.
         [Fact]
         public void CardSwitchesRefillAndCollect()
         {
@@ -181,7 +181,7 @@ namespace QUAVEVIO.Tests
             Assert.Equal(left, Count(supply, "Coal"));
         }
 
-        // 23: the line at work: a smelter fed and emptied, a fire and a shield generator fuelled,
+        // The line at work: a smelter fed and emptied, a fire and a shield generator fuelled,
         // a cooking station's food collected.
         [Fact]
         public void TheLineFeedsAndEmptiesItsMachines()
