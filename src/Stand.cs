@@ -2775,7 +2775,7 @@ namespace QUAVEVIO
             bool top = block.IsTop;
             float low = centre.y - size.y * 0.5f;
             float high = centre.y + size.y * 0.5f;
-            float leastWear = BookGutter;
+            float leastWear = 0.004f;
             float mostWear = top ? 0.009f : 0.014f;
 
             var rim = new List<Vector3>();

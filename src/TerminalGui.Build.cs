@@ -28,9 +28,9 @@ namespace QUAVEVIO
             _corePopTitle.text = core != null ? Localization.instance.Localize(core.m_shared.m_name) : CoreInfo.Label(tier);
             _corePopLine.text = Txt.T("quavevio_core_tip", Tiers.Cap(tier).ToString("0"));
 
-            float width = Mathf.Max(_corePopTitle.preferredWidth, _corePopLine.preferredWidth) + ToolH;
+            float width = Mathf.Max(_corePopTitle.preferredWidth, _corePopLine.preferredWidth) + 28f;
             _corePopTitle.rectTransform.anchoredPosition = new Vector2(SliderGap, -10f);
-            _corePopLine.rectTransform.anchoredPosition = new Vector2(SliderGap, ReadoutYLine);
+            _corePopLine.rectTransform.anchoredPosition = new Vector2(SliderGap, -34f);
             _corePop.sizeDelta = new Vector2(width, 62f);
 
             RectTransform slot = (RectTransform)_coreSlot.transform;
@@ -83,7 +83,7 @@ namespace QUAVEVIO
                 Widgets.Place(icon.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(30f, 30f));
                 icon.preserveAspect = true;
 
-                Text count = Widgets.Label(cell.transform, Vector2.zero, new Vector2(PeekCell, PeekCell), RowHolds, Color.white, TextAnchor.LowerRight, 0f);
+                Text count = Widgets.Label(cell.transform, Vector2.zero, new Vector2(PeekCell, PeekCell), 11, Color.white, TextAnchor.LowerRight, 0f);
                 RectTransform box = (RectTransform)count.transform;
                 Widgets.Stretch(box, 0f);
                 box.offsetMax = new Vector2(-2f, 0f);
@@ -234,11 +234,11 @@ namespace QUAVEVIO
             // to compare with Screen.width.
             Vector2 size = _peek.sizeDelta * zoom;
             Vector3 pointer = VeltaVex.Pad.Pointer;
-            float x = pointer.x + PeekHead * zoom;
+            float x = pointer.x + 22f * zoom;
             // If the box would run past the right edge, it flips to the left of the pointer.
             if (x + size.x > Screen.width)
             {
-                x = pointer.x - PeekHead * zoom - size.x;
+                x = pointer.x - 22f * zoom - size.x;
             }
 
             float y = pointer.y - SliderGap * zoom;
@@ -378,7 +378,7 @@ namespace QUAVEVIO
 
             if (_sortWay != null)
             {
-                _sortWay.localRotation = Quaternion.Euler(0f, 0f, _descending ? Knockback : 0f);
+                _sortWay.localRotation = Quaternion.Euler(0f, 0f, _descending ? 180f : 0f);
             }
         }
 
@@ -395,10 +395,10 @@ namespace QUAVEVIO
             {
                 for (int y = 0; y < 32; y++)
                 {
-                    // The triangle's half-width shrinks from SliderGap at index 4 to zero at index
+                    // The triangle's half-width shrinks from 14 at index 4 to zero at index
                     // 28.
                     float step = (x - 4f) / 24f;
-                    float half = (1f - step) * SliderGap;
+                    float half = (1f - step) * 14f;
                     bool on = step >= 0f && step <= 1f && Mathf.Abs(y + 0.5f - 16f) <= half;
                     // This index puts x on texture rows, so the base sits near the bottom and the
                     // tip points up on screen.
@@ -442,7 +442,7 @@ namespace QUAVEVIO
             int rows = Mathf.Min(fullRows, BagRowsShown);
 
             float width = 1084f;
-            float height = 192f + rows * InventoryLabelX + 96f + 420f;
+            float height = 192f + rows * 60f + 96f + 420f;
             _panel = GUIManager.Instance.CreateWoodpanel(front.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, width, height, true);
             if (_panel == null)
             {
@@ -572,13 +572,13 @@ namespace QUAVEVIO
             GameObject arrowObj = new GameObject("arrow", typeof(RectTransform), typeof(Image));
             arrowObj.transform.SetParent(sortWay.transform, false);
             _sortWay = (RectTransform)arrowObj.transform;
-            Widgets.Place(_sortWay, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(SliderGap, SliderGap));
+            Widgets.Place(_sortWay, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(14f, 14f));
             Image arrowImg = arrowObj.GetComponent<Image>();
             arrowImg.sprite = ArrowUp();
             arrowImg.color = gold;
             arrowImg.raycastTarget = false;
 
-            x += InventoryLabelX;
+            x += 60f;
             PaintSort();
 
             // "Everything" sits at index 0, followed by categories 1 to 8. This makes the dropdown
@@ -641,7 +641,7 @@ namespace QUAVEVIO
                 _storageSlots.Add(Widgets.MakeSlot(this, _storageArea, SlotKind.Storage, i));
             }
 
-            _noStorage = Widgets.Words("", t, Vector2.zero, GUIManager.Instance.AveriaSerifBold, 15, Widgets.Dim, InventoryLabelX, 600f);
+            _noStorage = Widgets.Words("", t, Vector2.zero, GUIManager.Instance.AveriaSerifBold, 15, Widgets.Dim, 60f, 600f);
             Widgets.Place((RectTransform)_noStorage.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 0.5f), new Vector2(0f, -340f));
             _noStorage.gameObject.SetActive(false);
         }

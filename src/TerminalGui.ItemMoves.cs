@@ -453,7 +453,7 @@ namespace QUAVEVIO
             Transform panel = Widgets.Dialog("box", _split.transform, new Vector2(380f, 176f), out _).transform;
             _splitTitle = Widgets.LabelAt("", panel, new Vector2(0.5f, 1f), new Vector2(0f, -14f), 18,
                 GUIManager.Instance.ValheimOrange, 340f);
-            _splitAmount = Widgets.LabelAt("", panel, new Vector2(0.5f, 1f), new Vector2(0f, SliderYLine), StorageColumns,
+            _splitAmount = Widgets.LabelAt("", panel, new Vector2(0.5f, 1f), new Vector2(0f, -46f), 16,
                 GUIManager.Instance.ValheimBeige, 340f);
 
             _splitSlider = Widgets.MakeSlider(panel, 300f, -96f, SplitChanged);
@@ -819,7 +819,7 @@ namespace QUAVEVIO
             _corePopTitle = Widgets.Label(_corePop, Vector2.zero, new Vector2(300f, PeekHead), 15,
                 GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft);
             _corePopTitle.horizontalOverflow = HorizontalWrapMode.Overflow;
-            _corePopLine = Widgets.Label(_corePop, Vector2.zero, new Vector2(300f, HeadingRise), 14,
+            _corePopLine = Widgets.Label(_corePop, Vector2.zero, new Vector2(300f, 20f), 14,
                 GUIManager.Instance.ValheimBeige, TextAnchor.MiddleLeft);
             _corePopLine.horizontalOverflow = HorizontalWrapMode.Overflow;
             _corePop.gameObject.SetActive(false);

@@ -38,29 +38,29 @@ namespace QUAVEVIO
                 Widgets.Place(card.Icon.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(92f, 0f), new Vector2(34f, 34f));
                 card.Icon.preserveAspect = true;
 
-                card.Name = Widgets.Label(t, new Vector2(CardLeft, -2f), new Vector2(116f, HeadingRise), 14, GUIManager.Instance.ValheimBeige, TextAnchor.MiddleLeft);
+                card.Name = Widgets.Label(t, new Vector2(CardLeft, -2f), new Vector2(116f, 20f), 14, GUIManager.Instance.ValheimBeige, TextAnchor.MiddleLeft);
                 // A LONG NAME RUNS PAST ITS 116-PIXEL BOX INSTEAD OF WRAPPING ONTO A SECOND LINE.
                 card.Name.horizontalOverflow = HorizontalWrapMode.Overflow;
-                card.Note = Widgets.Label(t, new Vector2(CardLeft, TitleY), new Vector2(width - CardLeft - CardRight, SliderGap), 10, PipeStuck, TextAnchor.MiddleLeft);
+                card.Note = Widgets.Label(t, new Vector2(CardLeft, -38f), new Vector2(width - CardLeft - CardRight, 14f), 10, PipeStuck, TextAnchor.MiddleLeft);
                 card.Note.horizontalOverflow = HorizontalWrapMode.Overflow;
 
                 // FROM THE RIGHT EDGE IN: OUTPUT, ARROW, INPUT -- SO THE
                 // CARD READS "INPUT > OUTPUT" LEFT TO RIGHT.
                 card.To = Widgets.Fill("to", t, Color.white, false);
-                Widgets.Place(card.To.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-102f, -2f), new Vector2(HeadingRise, HeadingRise));
+                Widgets.Place(card.To.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-102f, -2f), new Vector2(20f, 20f));
                 card.To.preserveAspect = true;
                 card.Arrow = Widgets.Label(t, Vector2.zero, new Vector2(16f, 24f), 13, Widgets.Dim, TextAnchor.MiddleCenter);
-                Widgets.Place(card.Arrow.transform as RectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-124f, -2f), new Vector2(SliderGap, HeadingRise));
+                Widgets.Place(card.Arrow.transform as RectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-124f, -2f), new Vector2(14f, 20f));
                 card.Arrow.text = ">";
                 card.From = Widgets.Fill("from", t, Color.white, false);
-                Widgets.Place(card.From.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-140f, -2f), new Vector2(HeadingRise, HeadingRise));
+                Widgets.Place(card.From.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-140f, -2f), new Vector2(20f, 20f));
                 card.From.preserveAspect = true;
 
                 // SPLITS THE INNER WIDTH BETWEEN THE TWO GAUGES WITH A 6-PIXEL GAP. AN INNER WIDTH
                 // OF 206 GIVES TWO 100-PIXEL GAUGES.
                 float half = (width - CardLeft - CardRight - 6f) * 0.5f;
-                card.Fuel = Widgets.Gauge(t, new Vector2(CardLeft, -24f), new Vector2(half, WakeSpeed), new Color(0.8f, 0.42f, 0.12f), out card.FuelText, out card.FuelRoot);
-                card.Queue = Widgets.Gauge(t, new Vector2(CardLeft + half + 6f, -24f), new Vector2(half, WakeSpeed), new Color(0.36f, 0.5f, 0.62f), out card.QueueText, out card.QueueRoot);
+                card.Fuel = Widgets.Gauge(t, new Vector2(CardLeft, -24f), new Vector2(half, 13f), new Color(0.8f, 0.42f, 0.12f), out card.FuelText, out card.FuelRoot);
+                card.Queue = Widgets.Gauge(t, new Vector2(CardLeft + half + 6f, -24f), new Vector2(half, 13f), new Color(0.36f, 0.5f, 0.62f), out card.QueueText, out card.QueueRoot);
                 card.Progress = Widgets.Fill("progress", t, GUIManager.Instance.ValheimOrange, false);
                 // STARTS ZERO WIDE AND 3 HIGH AT THE BOTTOM LEFT.
                 Widgets.Place(card.Progress.rectTransform, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(0f, 3f));
@@ -103,7 +103,7 @@ namespace QUAVEVIO
             private static Image Runner(Transform pipe)
             {
                 var run = Widgets.Fill("run", pipe, Color.white, false);
-                Widgets.Place(run.rectTransform, new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(HeadingRise, HeadingRise));
+                Widgets.Place(run.rectTransform, new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(20f, 20f));
                 run.preserveAspect = true;
                 // HIDDEN UNTIL STEPRUN FINDS A LIVE RUN.
                 run.enabled = false;
@@ -117,8 +117,8 @@ namespace QUAVEVIO
             private static void Run(Image run, Sprite what, ref float at)
             {
                 run.sprite = what;
-                // A SPRITE IS SHOWN AT HEADING SIZE. WITHOUT ONE, IT FALLS BACK TO AN 8 BY 8 DOT.
-                run.rectTransform.sizeDelta = what != null ? new Vector2(HeadingRise, HeadingRise) : new Vector2(8f, 8f);
+                // A SPRITE IS SHOWN AT 20 BY 20. WITHOUT ONE, IT FALLS BACK TO AN 8 BY 8 DOT.
+                run.rectTransform.sizeDelta = what != null ? new Vector2(20f, 20f) : new Vector2(8f, 8f);
                 // UNSCALED TIME, SO A RUN STILL PLAYS WHILE THE GAME'S TIME SCALE IS ZERO. CALLING
                 // THIS MID-RUN STARTS THE RUN OVER FROM THE BEGINNING.
                 at = Time.unscaledTime;
@@ -145,7 +145,7 @@ namespace QUAVEVIO
                     return;
                 }
                 float e = f * f * (3f - 2f * f); // EASE IN AND OUT
-                run.rectTransform.anchoredPosition = new Vector2(Mathf.Lerp(-14f, LogGap, e), 0f);
+                run.rectTransform.anchoredPosition = new Vector2(Mathf.Lerp(-14f, 44f, e), 0f);
                 // FADES IN OVER THE START, OUT OVER THE END -- FULLY
                 // VISIBLE THROUGH THE MIDDLE
                 float o = Mathf.Clamp01(Mathf.Sin(f * Mathf.PI) * 1.6f);
@@ -166,7 +166,7 @@ namespace QUAVEVIO
                 var b = go.AddComponent<Button>();
                 b.transition = Selectable.Transition.None;
                 b.onClick.AddListener(() => onClick());
-                tick = Widgets.TickBox(go.transform, 4f, HeadingRise);
+                tick = Widgets.TickBox(go.transform, 4f, 20f);
                 GameObject textGo = new GameObject("text", typeof(RectTransform), typeof(Text));
                 textGo.transform.SetParent(go.transform, false);
                 var textRt = (RectTransform)textGo.transform;
@@ -417,11 +417,11 @@ namespace QUAVEVIO
                     if (next != _top) { _top = next; Paint(); }
                 });
 
-                _empty = Widgets.Label(body, new Vector2(Margin, -boxH + 42f), new Vector2(TipW, 24f), 13, Widgets.Dim, TextAnchor.MiddleLeft);
+                _empty = Widgets.Label(body, new Vector2(Margin, -boxH + 42f), new Vector2(400f, 24f), 13, Widgets.Dim, TextAnchor.MiddleLeft);
 
                 // THE FOOTER: DONE AT THE BOTTOM, THE TWO TOGGLES AT THE TOP
                 // RIGHT.
-                var doneButton = GUIManager.Instance.CreateButton(Txt.T("quavevio_button_done"), body, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(SortY, 30f), AllW, 30f).GetComponent<Button>();
+                var doneButton = GUIManager.Instance.CreateButton(Txt.T("quavevio_button_done"), body, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-78f, 30f), AllW, 30f).GetComponent<Button>();
                 GUIManager.Instance.ApplyButtonStyle(doneButton, 15);
                 doneButton.onClick.AddListener(Close);
                 _hide = GUIManager.Instance.CreateButton("", body, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-(Margin + AllW + ButtonGap + HideW * 0.5f), TitleRowY), HideW, 28f);
@@ -462,10 +462,10 @@ namespace QUAVEVIO
                 canvasGroup.interactable = false;
                 GameObject ghostGrip = new GameObject("grip", typeof(RectTransform));
                 ghostGrip.transform.SetParent(ghost.transform, false);
-                Widgets.Place(ghostGrip.transform as RectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(2f, 0f), new Vector2(PeekHead, RowH));
+                Widgets.Place(ghostGrip.transform as RectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(2f, 0f), new Vector2(22f, RowH));
                 Widgets.GripLines(ghostGrip.transform, GUIManager.Instance.ValheimOrange);
                 _ghostIcon = Widgets.Fill("icon", ghost.transform, Color.white, false);
-                Widgets.Place(_ghostIcon.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(DistW, 0f), new Vector2(PeekHead, PeekHead));
+                Widgets.Place(_ghostIcon.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(56f, 0f), new Vector2(22f, 22f));
                 _ghostIcon.preserveAspect = true;
                 // THE GHOST STANDS IN FOR ANY KIND OF ROW, SO IT HAS ALL THREE
                 // COLUMNS.

@@ -253,7 +253,7 @@ namespace QUAVEVIO
                 Transform t = row.Root.transform;
 
                 Image grip = Widgets.Fill("grip", t, Clear, true);
-                Widgets.Place(grip.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(2f, 0f), new Vector2(PeekHead, RowH));
+                Widgets.Place(grip.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(2f, 0f), new Vector2(22f, RowH));
                 Widgets.GripLines(grip.transform, Widgets.Dim);
                 row.Grip = grip.gameObject;
                 PickGrip drag = row.Grip.AddComponent<PickGrip>();
@@ -274,7 +274,7 @@ namespace QUAVEVIO
                 row.Tick = Widgets.TickBox(tick.transform, 3f, 20f);
 
                 row.Icon = Widgets.Fill("icon", t, Color.white, false);
-                Widgets.Place(row.Icon.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(DistW, 0f), new Vector2(PeekHead, PeekHead));
+                Widgets.Place(row.Icon.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(56f, 0f), new Vector2(22f, 22f));
                 row.Icon.preserveAspect = true;
                 RowColumns(t, out row.Label, out row.Dist, out row.Info);
 

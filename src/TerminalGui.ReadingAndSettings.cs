@@ -33,11 +33,11 @@ namespace QUAVEVIO
             for (int i = 0; i < texts.Length; i++)
             {
                 var row = new ReadLine();
-                var line = Widgets.Label(_readingLines, new Vector2(24f, 0f), new Vector2(ReadingW - 48f, HeadingRise),
+                var line = Widgets.Label(_readingLines, new Vector2(24f, 0f), new Vector2(ReadingW - 48f, 20f),
                     15, Jotunn.Managers.GUIManager.Instance.ValheimBeige, TextAnchor.UpperLeft, 0f);
                 line.supportRichText = true;
                 line.text = texts[i];
-                float high = Mathf.Max(HeadingRise, line.preferredHeight);              // the words' own height
+                float high = Mathf.Max(20f, line.preferredHeight);              // the words' own height
                 // This is read after preferredHeight, which runs the layout generator on this
                 // text. The floor of 1 keeps RuneLines from dividing the height by zero.
                 int lines = Mathf.Max(1, line.cachedTextGeneratorForLayout.lineCount);
@@ -109,14 +109,14 @@ namespace QUAVEVIO
             ((RectTransform)_readingNoButton.transform).anchoredPosition = new Vector2(230f, y);
             ((RectTransform)_readingYesButton.transform).anchoredPosition = new Vector2(410f, y);
             // and the back of it holds all of what has been laid out
-            _readingEdge.sizeDelta = new Vector2(ReadingW, -y + PeekCell);
+            _readingEdge.sizeDelta = new Vector2(ReadingW, -y + 34f);
         }
         // the tick box under one line; clicking it on the current line moves the reading on
         void ReadCheck(ReadLine line, int index)
         {
             var box = Widgets.Fill("read", _readingLines, new Color(0, 0, 0, 0));
             Widgets.Place(box.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                Vector2.zero, new Vector2(CapacityX, 24f));
+                Vector2.zero, new Vector2(240f, 24f));
             line.Check = box.gameObject.AddComponent<CanvasGroup>();
             line.Check.alpha = 0f;
             // the whole block is the check
@@ -126,7 +126,7 @@ namespace QUAVEVIO
             // stale click never skips a line.
             button.onClick.AddListener(() => { if (_readAt == index) _readAt++; });
             line.Tick = Widgets.TickBox(box.transform, 2f, 18f);
-            var label = Widgets.Label(box.transform, new Vector2(ToolH, 0f), new Vector2(210f, 24f),
+            var label = Widgets.Label(box.transform, new Vector2(28f, 0f), new Vector2(210f, 24f),
                 12, ReadCheckGrey, TextAnchor.MiddleLeft, 0f);
             label.text = Txt.T("quavevio_reading_check");
         }
@@ -277,7 +277,7 @@ namespace QUAVEVIO
 
             // the first page
             var box = Widgets.Dialog("main", _settings.transform, new Vector2(420f, 322f), out Transform body);
-            Widgets.Label(body, new Vector2(HeadingRise, -12f), new Vector2(380f, 26f), 18,
+            Widgets.Label(body, new Vector2(20f, -12f), new Vector2(380f, 26f), 18,
                 Jotunn.Managers.GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f).text = Txt.T("quavevio_settings");
             _tipsToggle = Widgets.LabelOf(Widgets.MakeButton(body, new Vector2(210f, -68f), SideButtonW * 2.4f,
                 "", ToggleTips));
@@ -319,7 +319,7 @@ namespace QUAVEVIO
             int rows = Mathf.Max(1, _inventorySlots.Count / InventoryColumns);
             float beyond = stash.anchoredPosition.y + SideButtonDrop;
             ((RectTransform)_settingsButton.transform).anchoredPosition =
-                new Vector2(stash.anchoredPosition.x, beyond - rows * InventoryLabelX + HeadingRise);
+                new Vector2(stash.anchoredPosition.x, beyond - rows * 60f + 20f);
         }
 
         void PaintSettings()
@@ -381,8 +381,8 @@ namespace QUAVEVIO
         // how much light the frame makes, from nothing at all to the full glow, in steps of a twentieth
         void FrameLightChanged(float strength)
         {
-            // With HeadingRise as 20, 0.37 becomes 7.4, then 7, then 0.35.
-            strength = Mathf.Round(Mathf.Clamp01(strength) * HeadingRise) / HeadingRise;
+            // With 20 steps, 0.37 becomes 7.4, then 7, then 0.35.
+            strength = Mathf.Round(Mathf.Clamp01(strength) * 20f) / 20f;
             // The config is written only when the value changes, not on every drag event.
             if (!Mathf.Approximately(QUAVEVIOPlugin.FrameLight.Value, strength)) QUAVEVIOPlugin.FrameLight.Value = strength;
             if (_light != null && _terminal != null)
@@ -461,11 +461,11 @@ namespace QUAVEVIO
             // The dim layer has no button, so clicking outside the dialog does not close it.
             dim.gameObject.AddComponent<QuavevioDragSink>();
 
-            var box = Widgets.Dialog("box", _confirm.transform, new Vector2(460f, SideButtonW), out Transform body);
+            var box = Widgets.Dialog("box", _confirm.transform, new Vector2(460f, 150f), out Transform body);
             box.gameObject.AddComponent<QuavevioDragSink>();
-            Widgets.Label(body, new Vector2(HeadingRise, -14f), new Vector2(420f, 26f), 18,
+            Widgets.Label(body, new Vector2(20f, -14f), new Vector2(420f, 26f), 18,
                 Jotunn.Managers.GUIManager.Instance.ValheimOrange, TextAnchor.MiddleLeft, 0f).text = Txt.T("quavevio_unsaved_changes");
-            Widgets.Label(body, new Vector2(HeadingRise, SliderYLine), new Vector2(420f, 40f), 14,
+            Widgets.Label(body, new Vector2(20f, -46f), new Vector2(420f, 40f), 14,
                 Jotunn.Managers.GUIManager.Instance.ValheimBeige, TextAnchor.UpperLeft, 0f).text = Txt.T("quavevio_unsaved_text");
             _confirmKeep = Widgets.MakeButton(body, new Vector2(84f, -116f), 130f, Txt.T("quavevio_keep_editing"), CloseConfirm);
             Widgets.MakeButton(body, new Vector2(230f, -116f), 120f, Txt.T("quavevio_discard"),

@@ -155,7 +155,7 @@ namespace QUAVEVIO
         private InputField ColourField(Transform b, string letter, float x, float y, float width,
             int most, InputField.ContentType kind)
         {
-            Widgets.Label(b, new Vector2(x, y + 11), new Vector2(SliderGap, PeekHead), 14,
+            Widgets.Label(b, new Vector2(x, y + 11), new Vector2(14f, PeekHead), 14,
                 GUIManager.Instance.ValheimBeige, TextAnchor.MiddleLeft).text = letter;
             InputField field = GUIManager.Instance.CreateInputField(b, new Vector2(0, 1), new Vector2(0, 1),
                     new Vector2(x + 16 + width * .5f, y), kind, "", 14, width, ToolH)
@@ -500,7 +500,7 @@ namespace QUAVEVIO
                 // Rugs and banners are framed from further off and lower than the rest.
                 bool cloth = slot.Title == "Rug" || slot.Title == "Banner";
                 _previewTurn = 205;
-                _previewTilt = cloth ? PeekHead : 32;
+                _previewTilt = cloth ? 22f : 32;
                 _previewFar = cloth ? 3.4f : 1.9f;
                 _previewPan = cloth ? Vector3.zero : new Vector3(0, .25f, 0);
                 foreach (Stand.Choice choice in slot.List())

@@ -182,15 +182,15 @@ namespace QUAVEVIO
             _tipText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _tipText.verticalOverflow = VerticalWrapMode.Overflow;
             Widgets.Place(_tipText.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -42f));
-            TipButton(Txt.T("quavevio_tip_never"), 101f, SliderW, () => EndTips(true));
-            _tipNext = TipButton(Txt.T("quavevio_tip_got_it"), 329f, PagerLabelW, NextTip);
+            TipButton(Txt.T("quavevio_tip_never"), 101f, 170f, () => EndTips(true));
+            _tipNext = TipButton(Txt.T("quavevio_tip_got_it"), 329f, 110f, NextTip);
             _tips.SetActive(false);
         }
 
         private Text TipButton(string text, float x, float width, Action onClick)
         {
             var go = GUIManager.Instance.CreateButton(text, _tipBox,
-                new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(x, ToolH), width, ToolH);
+                new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(x, 28f), width, ToolH);
             var b = go.GetComponent<Button>();
             b.onClick.AddListener(() => onClick());
             GUIManager.Instance.ApplyButtonStyle(b, 14);
@@ -413,18 +413,18 @@ namespace QUAVEVIO
                 var mid = new Vector2(0.5f, 0.5f);
 
                 _title = Widgets.Words(Txt.T("quavevio_dormant_title"), area, new Vector2(0f, 160f), heading, 40,
-                    GUIManager.Instance.ValheimOrange, InventoryLabelX, 900f);
-                Widgets.Words(Txt.T("quavevio_dormant_text"), area, new Vector2(0f, 120f), body, StorageColumns,
+                    GUIManager.Instance.ValheimOrange, 60f, 900f);
+                Widgets.Words(Txt.T("quavevio_dormant_text"), area, new Vector2(0f, 120f), body, 16,
                     GUIManager.Instance.ValheimBeige, 26f, 900f);
 
                 _glow = Widgets.Fill("glow", area, Color.white, false);
-                Widgets.Place(_glow.rectTransform, mid, mid, new Vector2(0f, PeekCell), new Vector2(128.8f, 128.8f));
+                Widgets.Place(_glow.rectTransform, mid, mid, new Vector2(0f, 34f), new Vector2(128.8f, 128.8f));
                 BigSocket = Widgets.MakeSlot(_w, area, SlotKind.Core, 0);
-                Widgets.Place((RectTransform)BigSocket.transform, mid, mid, new Vector2(0f, PeekCell), new Vector2(56f, 56f));
+                Widgets.Place((RectTransform)BigSocket.transform, mid, mid, new Vector2(0f, 34f), new Vector2(56f, 56f));
                 // The socket is drawn at 1.9 times its 56-pixel size, about 106 pixels across,
                 // inside the 128.8 glow.
                 BigSocket.transform.localScale = Vector3.one * 1.9f;
-                _placeLine = Widgets.Words(Txt.T("quavevio_dormant_place"), area, new Vector2(0f, SliderY), body, 14,
+                _placeLine = Widgets.Words(Txt.T("quavevio_dormant_place"), area, new Vector2(0f, -44f), body, 14,
                     Widgets.Dim, 24f, 900f);
 
                 for (int i = 0; i < 7; i++)
@@ -452,7 +452,7 @@ namespace QUAVEVIO
                 {
                     var slot = Widgets.MakeSlot(_w, _recipePop, SlotKind.Display, i);
                     Widgets.Place((RectTransform)slot.transform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
-                        new Vector2(RecipePad + i * InventoryLabelX, 0f), new Vector2(56f, 56f));
+                        new Vector2(RecipePad + i * 60f, 0f), new Vector2(56f, 56f));
                     ShowItem(slot, null, 0);
                     _recipeSlots.Add(slot);
                 }

@@ -197,9 +197,9 @@ namespace QUAVEVIO
                 }
                 int shown = PaintIngredients(_recipeSlots, recipe, player);
                 if (shown == 0) { _w.HideHoverPanels(); return; }
-                // Width covers the heading plus 56px per slot and a 4px gap between slots. For 3
-                // ingredients that is HeadingRise + 168 + 8. Height is fixed at 76.
-                _recipePop.sizeDelta = new Vector2(HeadingRise + shown * 56f + (shown - 1) * 4f, 76f);
+                // Width covers 20 of padding plus 56px per slot and a 4px gap between slots. For 3
+                // ingredients that is 20 + 168 + 8. Height is fixed at 76.
+                _recipePop.sizeDelta = new Vector2(20f + shown * 56f + (shown - 1) * 4f, 76f);
                 AboveRung(_recipePop, rung);
                 // Recorded only after a successful show, so Paint reopens only a pop-up that was
                 // actually up.
@@ -214,12 +214,12 @@ namespace QUAVEVIO
                 _hintText.text = _hints[rung];
                 // Width is whatever one line needs, up to a cap. The pre-pass
                 // measures the text's own wrap at the final width.
-                float width = Mathf.Min(360f, _hintText.preferredWidth + ToolH);
+                float width = Mathf.Min(360f, _hintText.preferredWidth + 28f);
                 // Sizing takes two passes. The width is set first so that preferredHeight measures
-                // the wrap at the final width. The cap of 360 includes the ToolH padding.
-                _hintText.rectTransform.sizeDelta = new Vector2(width - ToolH, 0f);
+                // the wrap at the final width. The cap of 360 includes the 28 padding.
+                _hintText.rectTransform.sizeDelta = new Vector2(width - 28f, 0f);
                 float height = _hintText.preferredHeight + PeekHead;
-                _hintText.rectTransform.sizeDelta = new Vector2(width - ToolH, height - PeekHead);
+                _hintText.rectTransform.sizeDelta = new Vector2(width - 28f, height - PeekHead);
                 _hintPop.sizeDelta = new Vector2(width, height);
                 AboveRung(_hintPop, rung);
                 _hintPop.SetAsLastSibling();
@@ -239,7 +239,7 @@ namespace QUAVEVIO
                 var slot = (RectTransform)Ladder[rung].transform;
                 // The offset is in the slot's local units. Scaling by lossyScale.y turns it into
                 // world units, so the pop-up clears the slot at any canvas scale.
-                float up = (ToolH + pop.sizeDelta.y * 0.5f + 8f) * slot.lossyScale.y;
+                float up = (28f + pop.sizeDelta.y * 0.5f + 8f) * slot.lossyScale.y;
                 pop.position = slot.TransformPoint(slot.rect.center) + new Vector3(0f, up, 0f);
             }
 
@@ -369,7 +369,7 @@ namespace QUAVEVIO
 
                 var bold = GUIManager.Instance.AveriaSerifBold;
                 var orange = GUIManager.Instance.ValheimOrange;
-                float capX = CapacityX;
+                float capX = 240f;
                 // Offset from the panel's centre to the middle of a capX-wide side column. The
                 // supply message uses it negated, the output message as it stands.
                 float midCentre = width * 0.5f - capX * 0.5f;
@@ -378,7 +378,7 @@ namespace QUAVEVIO
                 SupplyHead.text = Txt.T("quavevio_supplies");
                 Widgets.MakeButton(Root, new Vector2(capX - 62f, -14f), 120f, Txt.T("quavevio_button_choose_chests"),
                     () => _w.OpenPicker(1));
-                MachineHead = Widgets.Label(Root, new Vector2(midLeft + 2f, -2f), new Vector2(ChestsButtonW, 24f), 14, orange);
+                MachineHead = Widgets.Label(Root, new Vector2(midLeft + 2f, -2f), new Vector2(200f, 24f), 14, orange);
                 MachineHead.text = Txt.T("quavevio_machines");
                 Widgets.MakeButton(Root, new Vector2(width - midLeft - 72f, -14f), 140f, Txt.T("quavevio_button_choose_machines"),
                     () => _w.OpenPicker(0));
@@ -396,24 +396,24 @@ namespace QUAVEVIO
                 _outputPager = _w.MakePager(Root, new Vector2(1f, 1f), new Vector2(-capX * 0.5f, PagerY),
                     step => { OutputPage += step; Paint(); });
 
-                var supplyArea = Widgets.Area(Root, ReadoutYLine, Cols, Rows);
+                var supplyArea = Widgets.Area(Root, -GridTop, Cols, Rows);
                 // 4 × 7 = 28 slots per page. RowFor pages by the same count.
                 for (int i = 0; i < Cols * Rows; i++)
                     SupplySlots.Add(Widgets.MakeSlot(_w, supplyArea, SlotKind.Supply, i));
-                var outputArea = Widgets.Area(Root, ReadoutYLine, Cols, Rows, 1f);
+                var outputArea = Widgets.Area(Root, -GridTop, Cols, Rows, 1f);
                 for (int i = 0; i < Cols * Rows; i++)
                     OutputSlots.Add(Widgets.MakeSlot(_w, outputArea, SlotKind.Output, i));
 
                 // Seven cards between the grids.
-                float pipesLeft = width - capX * 2f - 60f;
+                float cardWidth = width - capX * 2f - 60f;
                 for (int i = 0; i < CardsVisible; i++)
-                    Cards.Add(MakeCard(Root, pipesLeft, ReadoutYLine - i * CardStep));
+                    Cards.Add(MakeCard(Root, cardWidth, -GridTop - i * CardStep));
                 _noSupply = Widgets.Words(Txt.T("quavevio_line_no_supply"), Root,
-                    new Vector2(-midCentre, HeadingRise), bold, 13, Widgets.Dim, 60f, capX - 16f);
+                    new Vector2(-midCentre, 20f), bold, 13, Widgets.Dim, 60f, capX - 16f);
                 NoMachines = Widgets.Words(Txt.T("quavevio_line_no_machines"), Root,
-                    new Vector2(0f, HeadingRise), bold, 14, Widgets.Dim, LogGap, 320f);
+                    new Vector2(0f, 20f), bold, 14, Widgets.Dim, 44f, 320f);
                 _noOutput = Widgets.Words(Txt.T("quavevio_line_no_output"), Root,
-                    new Vector2(midCentre, HeadingRise), bold, 13, Widgets.Dim, LogGap, capX - 16f);
+                    new Vector2(midCentre, 20f), bold, 13, Widgets.Dim, 44f, capX - 16f);
                 Root.gameObject.SetActive(false);
             }
 
@@ -457,10 +457,10 @@ namespace QUAVEVIO
                 _noOutput.gameObject.SetActive(_outputs.Count == 0);
                 NoMachines.gameObject.SetActive(_machines.Count == 0);
 
-                int pages = Widgets.Pages(_machines.Count, Rows);
+                int pages = Widgets.Pages(_machines.Count, CardsVisible);
                 MachinePage = Mathf.Clamp(MachinePage, 0, pages - 1);
                 // Seven machines per page. Page 2 starts at machine 14.
-                int first = MachinePage * Rows;
+                int first = MachinePage * CardsVisible;
                 _machinePager.Show(MachinePage, pages);
 
                 string fill = Line.FillKey(terminal), take = Line.TakeKey(terminal);
@@ -571,8 +571,8 @@ namespace QUAVEVIO
                 float half = Root.rect.width * 0.5f;
                 // A scroll over the left capX band pages supplies and the right band pages output.
                 // Anywhere else pages machines. Paint then clamps whichever page moved.
-                if (local.x < -half + CapacityX) SupplyPage += step;
-                else if (local.x > half - CapacityX) OutputPage += step;
+                if (local.x < -half + 240f) SupplyPage += step;
+                else if (local.x > half - 240f) OutputPage += step;
                 else MachinePage += step;
                 Paint();
             }
