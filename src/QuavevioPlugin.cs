@@ -314,7 +314,7 @@ namespace QUAVEVIO
 
         private void AddTerminal(string prefab, string name)
         {
-            bool automation = prefab == "piece_quavevio_automation";
+            bool automation = prefab == StorageTerminal.AutomationPrefab;
             CustomPiece piece = new CustomPiece(prefab, "piece_artisanstation", new PieceConfig
             {
                 Name = automation ? "$quavevio_piece_automation" : "$quavevio_piece_storage",

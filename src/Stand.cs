@@ -20,7 +20,7 @@ namespace QUAVEVIO
         /// Saved values and keys live on the terminal, so renaming them loses what is already
         /// saved.
         /// </summary>
-        public const string Key = "quavevio_wood";
+        public const string WoodKey = "quavevio_wood";
 
         private const float HolderX = 0.21f;
         private const float HolderZ = -0.21f;

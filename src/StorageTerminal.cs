@@ -202,8 +202,8 @@ namespace QUAVEVIO
         private static readonly Dictionary<string, System.Type> Settings = new Dictionary<string, System.Type>
         {
             { RadiusKey, typeof(float) }, { WearKey, typeof(float) }, { GlowKey, typeof(float) },
-            { "quavevio_wood", typeof(int) }, { "quavevio_top_shape", typeof(int) },
-            { FloatKey, typeof(int) }, { "quavevio_items", typeof(string) },
+            { Stand.WoodKey, typeof(int) }, { Stand.TopShapeKey, typeof(int) },
+            { FloatKey, typeof(int) }, { Stand.ItemsKey, typeof(string) },
         };
 
         /// <summary>The longest item line the store will carry.</summary>
@@ -277,7 +277,7 @@ namespace QUAVEVIO
         /// <summary>Whether there is an edit not yet sent.</summary>
         internal bool Unsaved => _draft != null;
 
-        private string Showing => _draft ?? (string)Sent("quavevio_items");
+        private string Showing => _draft ?? (string)Sent(Stand.ItemsKey);
 
         /// <summary>What to print instead of the zdo's line while an edit has
         /// not been sent yet. Writing it applies on the spot; <see cref="SaveDraft"/>
@@ -299,7 +299,7 @@ namespace QUAVEVIO
                     return;
                 }
                 string line = Stand.WriteItems(value);
-                string saved = Stand.WriteItems(Stand.ReadItems(_nview.GetZDO(), (string)Sent("quavevio_items")));
+                string saved = Stand.WriteItems(Stand.ReadItems(_nview.GetZDO(), (string)Sent(Stand.ItemsKey)));
                 _draft = line == saved ? null : line;
                 // The draft is what to show now either way.
                 Stand.ApplyItems(transform, _nview.GetZDO(), _standing, Showing);
@@ -312,7 +312,7 @@ namespace QUAVEVIO
             {
                 return;
             }
-            Change("quavevio_items", _draft);
+            Change(Stand.ItemsKey, _draft);
             _draft = null;
             Stand.ApplyItems(transform, _nview.GetZDO(), _standing, Showing);
         }
@@ -333,14 +333,14 @@ namespace QUAVEVIO
         /// <summary>How many logs the base is made of.</summary>
         public int Wood
         {
-            get => Valid ? (int)(Sent("quavevio_wood") ?? _nview.GetZDO().GetInt("quavevio_wood", 0)) : 0;
+            get => Valid ? (int)(Sent(Stand.WoodKey) ?? _nview.GetZDO().GetInt(Stand.WoodKey, 0)) : 0;
             set
             {
                 if (!Valid)
                 {
                     return;
                 }
-                Change("quavevio_wood", value);
+                Change(Stand.WoodKey, value);
                 _shownWood = value;
                 Stand.Show(transform, value, Top);
             }
@@ -357,14 +357,14 @@ namespace QUAVEVIO
         /// <summary>Which shape the top takes.</summary>
         public int Top
         {
-            get => Valid ? (int)(Sent("quavevio_top_shape") ?? _nview.GetZDO().GetInt("quavevio_top_shape", 0)) : 0;
+            get => Valid ? (int)(Sent(Stand.TopShapeKey) ?? _nview.GetZDO().GetInt(Stand.TopShapeKey, 0)) : 0;
             set
             {
                 if (!Valid)
                 {
                     return;
                 }
-                Change("quavevio_top_shape", value);
+                Change(Stand.TopShapeKey, value);
                 _shownTop = value;
                 Stand.Show(transform, Wood, value);
             }
@@ -448,7 +448,7 @@ namespace QUAVEVIO
                 : pkg.ReadString();
 
             // An item list the store cannot hold is dropped whole.
-            if (key == "quavevio_items" && !FitsOnStand((string)value))
+            if (key == Stand.ItemsKey && !FitsOnStand((string)value))
             {
                 return;
             }
