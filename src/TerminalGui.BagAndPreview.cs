@@ -21,7 +21,7 @@ namespace QUAVEVIO
 
             //The bag sits on the centre line of the window, one label above it rather than
             //one per row. A scrollbar rides its right edge instead of cutting a column off.
-            float invW = InventoryColumns * 60f;
+            float invW = InventoryColumns * Widgets.Cell;
 
             //Sub-heading above the bag, level with the log's.
             Widgets.LabelAt(Txt.T("quavevio_inventory"), t, new Vector2(0.5f, 1f),
@@ -47,7 +47,7 @@ namespace QUAVEVIO
             {
                 Image baglane = Widgets.Fill("bagscroll", t, new Color(0, 0, 0, 0.45f));
                 Widgets.Place(baglane.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, 1f),
-                    new Vector2(invW * 0.5f + 2f, colTop), new Vector2(BagScrollW, inventoryRows * 60f - 4f));
+                    new Vector2(invW * 0.5f + 2f, colTop), new Vector2(BagScrollW, inventoryRows * Widgets.Cell - 4f));
 
                 Image handle = Widgets.Fill("handle", baglane.transform, Widgets.Dim);
                 Widgets.Stretch(handle.rectTransform);
@@ -76,7 +76,7 @@ namespace QUAVEVIO
             Widgets.Label(t, new Vector2(logX, colTop + HeadingRise), new Vector2(logW, 24f),
                 14, orange, TextAnchor.MiddleLeft, 0.5f).text = Txt.T("quavevio_recent");
 
-            _logText = Widgets.Label(t, new Vector2(logX, colTop - LogDrop), new Vector2(logW, inventoryRows * 60f - LogDrop),
+            _logText = Widgets.Label(t, new Vector2(logX, colTop - LogDrop), new Vector2(logW, inventoryRows * Widgets.Cell - LogDrop),
                 13, beige, TextAnchor.UpperLeft, 0.5f);
             _logText.supportRichText = true;
             _logText.horizontalOverflow = HorizontalWrapMode.Wrap;

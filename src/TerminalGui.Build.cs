@@ -442,7 +442,7 @@ namespace QUAVEVIO
             int rows = Mathf.Min(fullRows, BagRowsShown);
 
             float width = 1084f;
-            float height = 192f + rows * 60f + 96f + 420f;
+            float height = 192f + rows * Widgets.Cell + 96f + 420f;
             _panel = GUIManager.Instance.CreateWoodpanel(front.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, width, height, true);
             if (_panel == null)
             {

@@ -319,7 +319,7 @@ namespace QUAVEVIO
             int rows = Mathf.Max(1, _inventorySlots.Count / InventoryColumns);
             float beyond = stash.anchoredPosition.y + SideButtonDrop;
             ((RectTransform)_settingsButton.transform).anchoredPosition =
-                new Vector2(stash.anchoredPosition.x, beyond - rows * 60f + 20f);
+                new Vector2(stash.anchoredPosition.x, beyond - rows * Widgets.Cell + 20f);
         }
 
         void PaintSettings()

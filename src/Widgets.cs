@@ -25,7 +25,7 @@ namespace QUAVEVIO
         static readonly Vector2 Middle = new Vector2(0.5f, 0.5f);
 
         // One grid cell: a 56 slot with 2 of air on every side.
-        const float Cell = 60f;
+        internal const float Cell = 60f;
         const float SlotSize = 56f;
 
         // --- text -------------------------------------------------------------
